@@ -323,7 +323,7 @@ namespace TorteBex.Accounting_Close_and_Post
                         excelView.setCellValue(mRow, mCol++, vExcl);
                         excelView.setCellValue(mRow, mCol, vTotal);
                         vAccGrandTotal += vTotal;
-                        break;
+                        continue;
                     }
                     else
                     {

@@ -1473,7 +1473,7 @@ namespace TorteBex.Conference
                 resID = D[index++].SQLObjectGetId();
 
                 // A reservation with no invoices shows "n/a".
-                if (D[index] == null)
+                if (D[index] is DBNull)
                     mExcelView.setCellValue(mRow, mCol++, "n/a");
                 else
                     mExcelView.setCellValue(mRow, mCol++, D[index].SQLObjectGetString().Trim());

@@ -171,8 +171,10 @@ namespace TorteBex.Key_Statistics
                 {
                     mExcelView.setCellValue(mRow, mCol++, (repDetail.Description));
                 }
-                mExcelView.setCellValue(mRow, mCol++, (repDetail.RoomNights).ToString());
-                mExcelView.setCellValue(mRow, mCol++, (repDetail.BedNights).ToString());
+                mExcelView.setCellFormat(mRow, mCol, "0");
+                mExcelView.setCellValue(mRow, mCol++, repDetail.RoomNights);
+                mExcelView.setCellFormat(mRow, mCol, "0");
+                mExcelView.setCellValue(mRow, mCol++, repDetail.BedNights);
                 mExcelView.setColFormat(mCol, "0.00%");
                 // Occupancy share is bed nights over capacity, written as a literal formula. A
                 // capacity of zero or less is replaced by 1 to avoid a division by zero, which

@@ -46,6 +46,7 @@ namespace TorteBex.Reservations
 		private int mTotalAdults;
 		private int mTotalChildren;
 		private bool mHeaderColumnsFormatted;
+		private bool mBookedByContact;
 
 
 		#region Reports
@@ -125,6 +126,7 @@ namespace TorteBex.Reservations
 			bool pAll, bool pAccount, bool pCompany, bool pGuest, ReservationByStruct pReservationByStruct)
 		{
 			mReportName = WebReportName.BookedBy;
+			mBookedByContact = pReservationByStruct.BookedByContact;
 			header = "Reservation By Booked By";
 			description.Add("Reservation By Booked By");
 			description.Add("This report selects all reservations that fall within the period selected and are related to reservations only.");
@@ -963,10 +965,9 @@ namespace TorteBex.Reservations
 		{
 			// The end date is widened to one second before midnight so that the whole last day is
 			// included. For example, an end day D becomes D at 23:59:59. printReservationListData
-			// widens its own copy again from pEndDate.
-			pEndDate = pEndDate.AddDays(1).AddSeconds(-1);
+			// widens its own copy from pEndDate the same way.
 			mStartDate = pStartDate;
-			mEndDate = pEndDate;
+			mEndDate = pEndDate.AddDays(1).AddSeconds(-1);
 			mReportName = WebReportName.OwnWebsite;
 			header = "Reservation By Booking Engine";
 			description.Add("Reservation By Booking Engine");
@@ -1501,7 +1502,8 @@ namespace TorteBex.Reservations
 			}
 			if (mReportName == WebReportName.BookedBy)
 			{
-				return 17;
+				// The Booked By Contact column, when shown, adds one column before Adult.
+				return mBookedByContact ? 18 : 17;
 			}
 			if (mReportName == WebReportName.RevenueListCMS)
 			{

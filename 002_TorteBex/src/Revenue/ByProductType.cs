@@ -147,12 +147,12 @@ namespace TorteBex.Revenue
 
       // The year-to-date period starts on the day after the previous year end. In the March 2024
       // example, that is 1 July 2023.
-      DateTime rYearToDateStart = rYearEndDate.AddYears(-1).AddDays(1);
+      DateTime rYearToDateStart = rYearEndDate.AddDays(1).AddYears(-1);
       DateTime rYearToDateEnd = mStartDate.Date.AddDays(1).AddSeconds(-1);
 
       // The last-year-to-date period starts one year earlier still, which makes it the earliest
       // date the report needs. Both caches therefore start here.
-      DateTime rYearToDateStartLY = rYearEndDate.AddYears(-2).AddDays(1);
+      DateTime rYearToDateStartLY = rYearEndDate.AddDays(1).AddYears(-2);
       DateTime rYearToDateEndLY = mStartDate.AddYears(-1).Date.AddDays(1).AddSeconds(-1);
 
       // Preload DateEffective + BankDate caches from the last-year YTD start through the end of the report day.

@@ -539,11 +539,13 @@ namespace TorteBex.Revenue
                         }
                         if (pReservationByStruct.BookedBy)
                         { 
-                            mExcelView.setCellValue(mRow, mCol++, D[index] is DBNull ? "Guest" : BelraBex.DBUtils.SQLObjectGetString(D[index++]).Trim()); 
+                            mExcelView.setCellValue(mRow, mCol++, D[index] is DBNull ? "Guest" : BelraBex.DBUtils.SQLObjectGetString(D[index]).Trim());
+                            index++;
                         }
                         if (pReservationByStruct.PayResp) 
                         { 
-                            mExcelView.setCellValue(mRow, mCol++, D[index] is DBNull ? "Guest" : BelraBex.DBUtils.SQLObjectGetString(D[index++]).Trim()); 
+                            mExcelView.setCellValue(mRow, mCol++, D[index] is DBNull ? "Guest" : BelraBex.DBUtils.SQLObjectGetString(D[index]).Trim());
+                            index++;
                         }
                         if (pReservationByStruct.ResText1) 
                         { 
