@@ -36,3 +36,19 @@ namespace TorteBex.Tests
         [Fact] public async Task Sc() { Reset(); dump(await new TorteBex.Accounting_Close_and_Post.SelectedCompany().SelectedCompanyReport(2, false, Seed.Arrival, 0, -1)); }
     }
 }
+namespace TorteBex.Tests
+{
+    public class Smoke2
+    {
+        private readonly Xunit.Abstractions.ITestOutputHelper o;
+        public Smoke2(Xunit.Abstractions.ITestOutputHelper p) { o = p; }
+        [Xunit.Fact] public async System.Threading.Tasks.Task A()
+        {
+            Reset(); Seed.Reservations();
+            var x = ReservationByTests.AllStatuses(true); x.Voucher = true; x.NoCars = true;
+            foreach (var r in (await new TorteBex.Reservations.ReservationBy().ReservationListReport(Seed.Arrival, Seed.Arrival.AddDays(2), x)).Sheets[0].Rows) o.WriteLine(string.Join(" | ", r));
+            x = ReservationByTests.AllStatuses(); x.BookedByContact = true;
+            foreach (var r in (await new TorteBex.Reservations.ReservationBy().ReservationByBookedByReport(Seed.Arrival, Seed.Arrival.AddDays(2), 20, false, false, false, false, false, x)).Sheets[0].Rows) o.WriteLine(string.Join(" | ", r));
+        }
+    }
+}
