@@ -41,6 +41,8 @@ namespace TorteBex.Tests
         /// <summary>Empties every table and sets a fresh active venue (which drops the cached lists).</summary>
         public static void Reset(int pYearEnd = 2)
         {
+            // The hotel's culture: the reports write dates as dd/MM/yyyy text.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
             string lConnectionString = mConnectionString.Value;
             DatabaseHandler.ProviderFactory = TSqlProviderFactory.Instance;
             DatabaseHandler.ConnectionString = lConnectionString;

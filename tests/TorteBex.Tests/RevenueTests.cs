@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using TorteBex.Conference;
+using TorteBex.Revenue;
+using Xunit;
+using static TorteBex.Tests.TestDatabase;
+
+namespace TorteBex.Tests
+{
+    public class RevenueTests
+    {
+        private static string cell(ReportModel pReport, string pRowKey, string pHeading)
+        {
+            var lRows = pReport.Sheets[0].Rows;
+            var lHeader = lRows.First(r => r.Contains(pHeading));
+            return lRows.First(r => r.Contains(pRowKey))[lHeader.LastIndexOf(pHeading)];
+        }
+
+        [Fact]
+        public async Task TotalRevenueListsReservationsAccountsAndCasualSales()
+        {
+            Reset();
+            Seed.Reservations();
+            // Charged to an account without a reservation, and a casual sale with neither.
+            Insert("SdTransactions", new { TransactionID = 10, AccountID = 20, VenueID = VenueID, ProductID = 200, Amount = 80m, Tax1 = 10m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
+            Insert("SdTransactions", new { TransactionID = 11, VenueID = VenueID, ProductID = 200, Amount = 40m, Tax1 = 5m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
+            var lOptions = ReservationByTests.AllStatuses(true);
+
+            var lReport = await new TotalRevenueSelected().TotalRevenueSelectedReport(Seed.Arrival, Seed.Arrival.AddDays(2), lOptions);
+
+            var lRows = lReport.Sheets[0].Rows;
+            Assert.Contains(lRows, r => r.Count == 1 && r[0] == "Reservations");
+            Assert.Equal("R 900.00", cell(lReport, "1000", "Accom"));
+            Assert.Equal("R 1,000.00", cell(lReport, "1000", "Nett Revenue"));
+            // Mary Jones has no Booked By or Payment Resp.: the later columns keep their own fields.
+            Assert.Equal("Guest", cell(lReport, "1001", "Booked By"));
+            Assert.Equal("Standard", cell(lReport, "1001", "Reser. Type"));
+            Assert.Equal("In House", cell(lReport, "1001", "Reser. Status"));
+
+            lRows = (await new TotalRevenueSelected().TotalRevenueSelectedReport(Seed.Arrival, Seed.Arrival.AddDays(2), ReservationByTests.AllStatuses())).Sheets[0].Rows;
+            int lAccounts = lRows.FindIndex(r => r.Count == 1 && r[0] == "Accounts");
+            Assert.Contains("Acme Travel", lRows[lAccounts + 2]);
+            Assert.Equal("R 80.00", lRows[lAccounts + 2].Last());
+            Assert.Contains(lRows, r => r.Count == 1 && r[0] == "Casual Sales");
+        }
+
+        [Theory]
+        [InlineData(false, "Conference Room Charges", "R 5,000.00", "Nett Revenue", "R 12,000.00")]
+        [InlineData(true, "Conference", "R 5,000.00", "Revenue Incl. Tax", "R 12,000.00")]
+        public async Task ConferenceRevenueInBothLayouts(bool pAlternate, string pHeading, string pValue, string pTotalHeading, string pTotal)
+        {
+            Reset();
+            Seed2.Conferences();
+
+            var lReport = await new TotalRevCMS().TotalRevCMSReport(Seed2.Day, Seed2.Day.AddDays(1), pAlternate, ReservationByTests.AllStatuses(true));
+
+            var lRows = lReport.Sheets[0].Rows;
+            var lHeader = lRows.First(r => r.Contains(pHeading));
+            var lExpo = lRows.First(r => r.Contains("2000"));
+            Assert.Equal(pValue, lExpo[lHeader.IndexOf(pHeading)]);
+            Assert.Equal(pTotal, lRows.Last(r => r.Contains("Total"))[lHeader.IndexOf(pTotalHeading)]);
+            if (pAlternate)
+            {
+                // The conference without invoices shows n/a; the invoiced one its invoice.
+                Assert.Equal("n/a", lExpo[0]);
+                Assert.Equal("501", lRows.First(r => r.Contains("2002"))[0]);
+            }
+        }
+    }
+}
