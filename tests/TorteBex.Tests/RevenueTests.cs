@@ -23,9 +23,9 @@ namespace TorteBex.Tests
         {
             Reset();
             Seed.Reservations();
-            // Charged to an account without a reservation, and a casual sale with neither.
+            // Charged to an account without a reservation, and a casual sale by Ann with neither.
             Insert("SdTransactions", new { TransactionID = 10, AccountID = 20, VenueID = VenueID, ProductID = 200, Amount = 80m, Tax1 = 10m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
-            Insert("SdTransactions", new { TransactionID = 11, VenueID = VenueID, ProductID = 200, Amount = 40m, Tax1 = 5m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
+            Insert("SdTransactions", new { TransactionID = 11, VenueID = VenueID, UserID = 3, ProductID = 200, Amount = 40m, Tax1 = 5m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
             var lOptions = ReservationByTests.AllStatuses(true);
 
             var lReport = await new TotalRevenueSelected().TotalRevenueSelectedReport(Seed.Arrival, Seed.Arrival.AddDays(2), lOptions);
@@ -43,7 +43,9 @@ namespace TorteBex.Tests
             int lAccounts = lRows.FindIndex(r => r.Count == 1 && r[0] == "Accounts");
             Assert.Contains("Acme Travel", lRows[lAccounts + 2]);
             Assert.Equal("R 80.00", lRows[lAccounts + 2].Last());
-            Assert.Contains(lRows, r => r.Count == 1 && r[0] == "Casual Sales");
+            int lCasual = lRows.FindIndex(r => r.Count == 1 && r[0] == "Casual Sales");
+            Assert.Equal("R 40.00", lRows[lCasual + 2][lRows[lCasual + 1].IndexOf("Nett Revenue")]);
+            Assert.Equal("ann", lRows[lCasual + 2].Last());
         }
 
         [Theory]
