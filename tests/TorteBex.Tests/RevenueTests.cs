@@ -54,9 +54,10 @@ namespace TorteBex.Tests
         public async Task ConferenceRevenueInBothLayouts(bool pAlternate, string pHeading, string pValue, string pTotalHeading, string pTotal)
         {
             Reset();
-            Seed2.Conferences();
+            Seed.Lookups();
+            Seed.Conferences();
 
-            var lReport = await new TotalRevCMS().TotalRevCMSReport(Seed2.Day, Seed2.Day.AddDays(1), pAlternate, ReservationByTests.AllStatuses(true));
+            var lReport = await new TotalRevCMS().TotalRevCMSReport(Seed.Arrival, Seed.Arrival.AddDays(1), pAlternate, ReservationByTests.AllStatuses(true));
 
             var lRows = lReport.Sheets[0].Rows;
             var lHeader = lRows.First(r => r.Contains(pHeading));
@@ -69,6 +70,25 @@ namespace TorteBex.Tests
                 Assert.Equal("n/a", lExpo[0]);
                 Assert.Equal("501", lRows.First(r => r.Contains("2002"))[0]);
             }
+        }
+
+        [Fact]
+        public async Task UntickedStatusesAreLeftOutOfBothRevenueReports()
+        {
+            Reset();
+            Seed.Reservations();
+            Seed.Conferences();
+            Execute("UPDATE SdReservations SET ReservationStatusID = 3 WHERE ReservationID = 2002");
+            var lOptions = ReservationByTests.AllStatuses();
+            lOptions.Confirmed = false;
+
+            var lTotal = await new TotalRevenueSelected().TotalRevenueSelectedReport(Seed.Arrival, Seed.Arrival.AddDays(2), lOptions);
+            var lConference = await new TotalRevCMS().TotalRevCMSReport(Seed.Arrival, Seed.Arrival.AddDays(1), false, lOptions);
+
+            Assert.DoesNotContain(lTotal.Sheets[0].Rows, r => r.Contains("1000"));
+            Assert.Contains(lTotal.Sheets[0].Rows, r => r.Contains("1001"));
+            Assert.DoesNotContain(lConference.Sheets[0].Rows, r => r.Contains("2000"));
+            Assert.Contains(lConference.Sheets[0].Rows, r => r.Contains("2002"));
         }
     }
 }

@@ -67,6 +67,23 @@ namespace TorteBex.Tests
             transaction(5, 1001, 101, 300m, 39.13m);
         }
 
+        /// <summary>Conference 2000 (Hall, Acme, no invoice) and 2002 (invoiced as 501), with their charges; needs Seed.Lookups.</summary>
+        public static void Conferences()
+        {
+            foreach (int lId in new[] { 2000, 2002 })
+            {
+                Insert("SdReservations", new
+                {
+                    ReservationID = lId, Conf_ReservationID = lId, VenueID = VenueID, ProductID = 300, ContactID = 50, Other_AccountID = 20, UserID = 3, ReservationStatusID = 2,
+                    ReservationTypeID = 1, RateNameID = 2, DateArrival = Arrival, DateDepart = Arrival.AddDays(1), DateCreated = Arrival.AddDays(-20), Adults = 10, IsConference = true,
+                    GroupName = "Expo " + lId, StartTime = "08:00", EndTime = "17:00"
+                });
+                Insert("SdTransactions", new { TransactionID = lId, ReservationID = lId, VenueID = VenueID, ProductID = 300, Amount = 5000m, Tax1 = 652.17m, Quantity = 1, DateCreated = Arrival, DateEffective = Arrival });
+                Insert("SdTransactions", new { TransactionID = lId + 1, ReservationID = lId, VenueID = VenueID, ProductID = 200, Amount = 1000m, Tax1 = 130.43m, Quantity = 10, DateCreated = Arrival, DateEffective = Arrival });
+            }
+            Insert("SdInvoices", new { InvoiceID = 501, ReservationID = 2002, IssueDate = Arrival, DateCreated = Arrival, UserID = 3 });
+        }
+
         private static void transaction(int pId, int pReservationID, int pProductID, decimal pAmount, decimal pTax)
         {
             Insert("SdTransactions", new

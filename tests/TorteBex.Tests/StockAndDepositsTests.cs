@@ -50,7 +50,7 @@ namespace TorteBex.Tests
             Insert("SdlCurrencies", new { CurrencyNumber = 840, Symbol = "$" });
             Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO1", InvoiceNumber = "INV1", SupplierID = 20, StorageAreaID = 1, ReceivingUserID = 3, DateTimeReceived = Seed.Arrival, DateCreated = Seed.Arrival, InvoiceAmount = 230m, DiscountAmount = 0m, DeliveryCost = 0m });
             Insert("SdlGoodsReceivedDetail", new { GoodsID = 1, OrderNumber = "PO1", ProductID = 200, NumUnitsReceived = 10m, UnitPrice = 20m, TaxPerc = 15m, NumUnitsReturned = 0m });
-            Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO2", InvoiceNumber = "INV2", SupplierID = 21, StorageAreaID = 1, ReceivingUserID = 4, DateTimeReceived = Seed.Arrival.AddDays(1), DateCreated = Seed.Arrival, InvoiceAmount = 50m, CurrencyNumber = 840, ForeignRate = 18m });
+            Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO2", InvoiceNumber = "INV2", SupplierID = 21, StorageAreaID = 1, ReceivingUserID = 4, DateTimeReceived = Seed.Arrival.AddDays(-1), DateCreated = Seed.Arrival, InvoiceAmount = 50m, CurrencyNumber = 840, ForeignRate = 18m });
             Insert("SdlGoodsReceivedDetail", new { GoodsID = 2, OrderNumber = "PO2", ProductID = 100, NumUnitsReceived = 5m, UnitPrice = 10m, TaxPerc = 0m, NumUnitsReturned = 1m });
         }
 
@@ -64,13 +64,17 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "Dinner", "10.0000 x Units", "", "R 20.00", "15.0000%", "R 30.00", "R 200.00", "0.0000 x Units" }, row(lOne, "Dinner"));
             Assert.DoesNotContain(lOne.Sheets[0].Rows, r => r.Contains("PO2"));
 
-            // By supplier: Acme's order first; the foreign order also in dollars at its rate.
-            var lPeriod = await new TorteBex.POS_And_Stock.GoodsReceived().GoodsReceivedReport(Seed.Arrival, Seed.Arrival.AddDays(2), false, false, -1, false);
-            var lOrders = lPeriod.Sheets[0].Rows.Where(r => r.Contains("PO1") || r.Contains("PO2")).Select(r => r[2]).ToList();
-            Assert.Equal(new[] { "PO1", "PO2" }, lOrders);
-            Assert.Equal("$ 720.00", lPeriod.Sheets[0].Rows.First(r => r.Contains("PO2")).Last());
+            // By supplier Acme's order comes first, by date Zeta's (received a day earlier); the
+            // foreign order is also shown in dollars at its rate.
+            foreach (bool lByDate in new[] { false, true })
+            {
+                var lPeriod = await new TorteBex.POS_And_Stock.GoodsReceived().GoodsReceivedReport(Seed.Arrival.AddDays(-1), Seed.Arrival.AddDays(2), lByDate, false, -1, false);
+                var lOrders = lPeriod.Sheets[0].Rows.Where(r => r.Contains("PO1") || r.Contains("PO2")).Select(r => r[2]).ToList();
+                Assert.Equal(lByDate ? new[] { "PO2", "PO1" } : new[] { "PO1", "PO2" }, lOrders);
+                Assert.Equal("$ 720.00", lPeriod.Sheets[0].Rows.First(r => r.Contains("PO2")).Last());
+            }
 
-            var lBob = await new TorteBex.POS_And_Stock.GoodsReceived().GoodsReceivedReport(Seed.Arrival, Seed.Arrival.AddDays(2), true, false, 4, false);
+            var lBob = await new TorteBex.POS_And_Stock.GoodsReceived().GoodsReceivedReport(Seed.Arrival.AddDays(-1), Seed.Arrival.AddDays(2), true, false, 4, false);
             Assert.DoesNotContain(lBob.Sheets[0].Rows, r => r.Contains("PO1"));
             Assert.Equal(new[] { "Room 1", "5.0000 x Units", "", "R 10.00", "0.0000%", "R 0.00", "R 50.00", "1.0000 x Units" }, row(lBob, "Room 1"));
         }
@@ -83,11 +87,14 @@ namespace TorteBex.Tests
             Insert("SdlPaymentTypes", new { PaymentTypeID = 32, Name = "EFT deposit", IsDeposit = true });
             Insert("SdTransactions", new { TransactionID = 20, ReservationID = 1000, VenueID = VenueID, PaymentTypeID = 31, Amount = -400m, UserID = 3, Comments = "Deposit", DateCreated = Seed.Arrival.AddDays(-20), DateEffective = Seed.Arrival.AddDays(-20), BankDate = Seed.Arrival.AddDays(-20) });
             Insert("SdTransactions", new { TransactionID = 21, ReservationID = 1000, VenueID = VenueID, PaymentTypeID = 32, Amount = -300m, UserID = 3, Comments = "EFT", DateCreated = Seed.Arrival.AddDays(-10), DateEffective = Seed.Arrival, BankDate = Seed.Arrival.AddDays(-10) });
+            // A cancellation fee of 100 and a refund of 60, shared over the payments effective after their capture day (the EFT's -300).
+            Insert("SdTransactions", new { TransactionID = 22, ReservationID = 1000, VenueID = VenueID, ProductID = 900, Amount = 100m, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
+            Insert("SdTransactions", new { TransactionID = 23, ReservationID = 1000, VenueID = VenueID, ExpenseTypeID = 4, Amount = 60m, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
             var lReport = await new TorteBex.Deposits.ReceivedAndApplied().ReceivedAndAppliedReport(Seed.Arrival.AddDays(-30), Seed.Arrival.AddDays(2));
 
             // Applied: the deposit-type payment whose effective date is in the range.
-            Assert.Equal(new[] { "1000", "28/02/2026", "28/02/2026", "10/03/2026", "Guest", "Mr Smith", "10/03/2026", "13/03/2026", "EFT", "-R 300.00", "Ann Lee", "Confirmed", "R 0.00", "R 0.00" }, row(lReport, "1000"));
-            Assert.Equal("-R 300.00", row(lReport, "Total")[9]);
+            Assert.Equal(new[] { "1000", "28/02/2026", "28/02/2026", "10/03/2026", "Guest", "Mr Smith", "10/03/2026", "13/03/2026", "EFT", "-R 300.00", "Ann Lee", "Confirmed", "R 100.00", "R 60.00" }, row(lReport, "1000"));
+            Assert.Equal(new[] { "-R 300.00", "R 100.00", "R 60.00" }, row(lReport, "Total").Where((c, i) => i == 9 || i >= 12));
             // Received: both deposits taken in the range.
             Assert.Equal("-R 400.00", row(lReport, "1000", 1)[9]);
             Assert.Equal("-R 700.00", row(lReport, "Total", 1)[9]);
