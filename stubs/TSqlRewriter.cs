@@ -1,7 +1,7 @@
 // Stand-in for SQL Server (stub): rewrites the T-SQL that the reports send into PostgreSQL 15.
 // It covers the constructs the reports use (see shared SQL.md §2), not T-SQL at large.
 using System.Collections.Generic;
-using System.Text;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Stubs
@@ -51,7 +51,7 @@ namespace Stubs
 
         /// <summary>
         /// (SELECT [DISTINCT] e [AS "text()"] FROM r FOR XML PATH('')) becomes
-        /// (SELECT string_agg([DISTINCT] e, '' [ORDER BY e]) FROM r), innermost first.
+        /// (SELECT string_agg([DISTINCT] e, '' [ORDER BY e]) FROM r), one at a time.
         /// </summary>
         private static string rewriteForXmlPath(string pSql, List<string> pLiterals)
         {
@@ -110,36 +110,16 @@ namespace Stubs
         /// <summary>SQL Server sorts NULLs first: each item of the outermost ORDER BY says so.</summary>
         private static string nullsFirst(string pSql)
         {
-            int lOrderBy = -1;
-            int lDepth = 0;
-            for (int i = 0; i < pSql.Length; i++)
-            {
-                char c = pSql[i];
-                lDepth += c == '(' ? 1 : c == ')' ? -1 : 0;
-                if (lDepth == 0 && Regex.IsMatch(pSql.Substring(i, System.Math.Min(8, pSql.Length - i)), @"^ORDER\s", cOptions)
-                    && (i == 0 || !char.IsLetterOrDigit(pSql[i - 1])))
-                {
-                    lOrderBy = i;
-                }
-            }
-            if (lOrderBy < 0)
+            Match lOrderBy = Regex.Matches(pSql, @"\bORDER\s+BY\s+", cOptions).LastOrDefault(m => depthAt(pSql, m.Index) == 0);
+            if (lOrderBy == null)
             {
                 return pSql;
             }
-            Match lHead = Regex.Match(pSql.Substring(lOrderBy), @"^ORDER\s+BY\s+", cOptions);
-            int lStart = lOrderBy + lHead.Length;
-            int lEnd = pSql.Length;
+            int lStart = lOrderBy.Index + lOrderBy.Length;
             Match lLimit = Regex.Match(pSql.Substring(lStart), @"\s+LIMIT\s+\d+\s*$", cOptions);
-            if (lLimit.Success)
-            {
-                lEnd = lStart + lLimit.Index;
-            }
-            StringBuilder lItems = new StringBuilder();
-            foreach (string lItem in splitTopLevel(pSql.Substring(lStart, lEnd - lStart).TrimEnd().TrimEnd(';')))
-            {
-                lItems.Append(lItems.Length > 0 ? ", " : "").Append(lItem.Trim()).Append(" NULLS FIRST");
-            }
-            return pSql.Substring(0, lStart) + lItems + pSql.Substring(lEnd);
+            int lEnd = lLimit.Success ? lStart + lLimit.Index : pSql.Length;
+            IEnumerable<string> lItems = splitTopLevel(pSql.Substring(lStart, lEnd - lStart).TrimEnd().TrimEnd(';')).Select(i => i.Trim() + " NULLS FIRST");
+            return pSql.Substring(0, lStart) + string.Join(", ", lItems) + pSql.Substring(lEnd);
         }
 
         private static List<string> splitTopLevel(string pText)
@@ -195,19 +175,22 @@ namespace Stubs
             return pSql.Length;
         }
 
-        /// <summary>The index of a keyword outside any parentheses of pText.</summary>
+        /// <summary>The index of a keyword outside any parentheses of pText, or its length.</summary>
         private static int topLevelKeyword(string pText, string pKeyword)
         {
+            Match lMatch = Regex.Matches(pText, @"\b" + pKeyword + @"\b", cOptions).FirstOrDefault(m => depthAt(pText, m.Index) == 0);
+            return lMatch == null ? pText.Length : lMatch.Index;
+        }
+
+        /// <summary>How many parentheses are open at pIndex (string literals are lifted out first).</summary>
+        private static int depthAt(string pSql, int pIndex)
+        {
             int lDepth = 0;
-            for (int i = 0; i < pText.Length; i++)
+            for (int i = 0; i < pIndex; i++)
             {
-                lDepth += pText[i] == '(' ? 1 : pText[i] == ')' ? -1 : 0;
-                if (lDepth == 0 && Regex.IsMatch(pText.Substring(i), @"^\b" + pKeyword + @"\b", cOptions) && (i == 0 || !char.IsLetterOrDigit(pText[i - 1])))
-                {
-                    return i;
-                }
+                lDepth += pSql[i] == '(' ? 1 : pSql[i] == ')' ? -1 : 0;
             }
-            return pText.Length;
+            return lDepth;
         }
     }
 }

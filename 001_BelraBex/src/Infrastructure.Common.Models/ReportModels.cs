@@ -4,7 +4,6 @@ namespace Infrastructure.Common.Models.GarletorReportModels
     public enum ProductTypeType
     {
         Accom = 0,
-        Extras = 1,
         Conf = 2
     }
 
