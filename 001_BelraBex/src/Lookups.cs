@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
@@ -22,7 +23,7 @@ namespace BelraBex
         public static async Task<string> GetName(int pAccountID)
         {
             DataTable lTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WHERE AccountID = @AccountID",
-                new System.Collections.Generic.List<DBParam> { new DBParam { Name = "@AccountID", DBType = DbType.Int32, Value = pAccountID } }));
+                new List<DBParam> { new DBParam { Name = "@AccountID", DBType = DbType.Int32, Value = pAccountID } }));
             return lTable.Rows.Count > 0 ? lTable.Rows[0][0].SQLObjectGetString() : "";
         }
     }
@@ -38,7 +39,7 @@ namespace BelraBex
         public static async Task<string> GetTitleSurname(int pContactID)
         {
             DataTable lTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2("SELECT Title, LastName FROM " + SdlCache.GetSharedTableName("SdContacts") + " WHERE ContactID = @ContactID",
-                new System.Collections.Generic.List<DBParam> { new DBParam { Name = "@ContactID", DBType = DbType.Int32, Value = pContactID } }));
+                new List<DBParam> { new DBParam { Name = "@ContactID", DBType = DbType.Int32, Value = pContactID } }));
             return lTable.Rows.Count > 0 ? (lTable.Rows[0][0].SQLObjectGetString() + " " + lTable.Rows[0][1].SQLObjectGetString()).Trim() : "";
         }
     }
@@ -49,7 +50,7 @@ namespace BelraBex
         public static async Task<DataRow> Load(int pReservationID)
         {
             DataTable lTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2("SELECT * FROM SdReservations WHERE ReservationID = @ReservationID",
-                new System.Collections.Generic.List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pReservationID } }));
+                new List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pReservationID } }));
             return lTable.Rows.Count > 0 ? lTable.Rows[0] : null;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Enums;
@@ -89,7 +90,7 @@ namespace BelraBex
         {
             DataTable lTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(
                 "SELECT SUM(Balance) FROM SdStockBalances WHERE ProductID = @ProductID AND StorageAreaID = @AreaID",
-                new System.Collections.Generic.List<DBParam>
+                new List<DBParam>
                 {
                     new DBParam { Name = "@ProductID", DBType = DbType.Int32, Value = pProductID },
                     new DBParam { Name = "@AreaID", DBType = DbType.Int32, Value = pAreaID }

@@ -37,13 +37,11 @@ namespace ReportConverter
             foreach (IXLWorksheet lSheet in mExcelView.Workbook.Worksheets)
             {
                 ReportSheetModel lSheetModel = new ReportSheetModel { Name = lSheet.Name, ColumnHeaderRows = new List<int>(mExcelView.GetColumnHeaderRows(lSheet)) };
-                IXLCell lLastCell = lSheet.LastCellUsed();
-                int lLastRow = lLastCell == null ? 0 : lSheet.LastRowUsed().RowNumber();
+                int lLastRow = lSheet.LastRowUsed()?.RowNumber() ?? 0;
                 for (int lRow = 1; lRow <= lLastRow; lRow++)
                 {
                     List<string> lCells = new List<string>();
-                    IXLCell lLastInRow = lSheet.Row(lRow).LastCellUsed();
-                    int lLastCol = lLastInRow == null ? 0 : lLastInRow.Address.ColumnNumber;
+                    int lLastCol = lSheet.Row(lRow).LastCellUsed()?.Address.ColumnNumber ?? 0;
                     for (int lCol = 1; lCol <= lLastCol; lCol++)
                     {
                         lCells.Add(displayed(lSheet.Cell(lRow, lCol)));
