@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -199,6 +200,30 @@ namespace TorteBex.Tests
                 Assert.DoesNotContain(lRows, r => r.Contains("1001") || r.Contains("1002"));
                 Assert.Equal("R 900.00", lRows.First(r => r.Contains("Grand Total"))[lRows.First(r => r.Contains("Folio")).IndexOf("Accom")]);
             }
+        }
+
+        [Fact]
+        public async Task AFailedQueryIsLoggedWithItsSqlAndRethrown()
+        {
+            Reset();
+            Seed.Reservations();
+            string lLog = Path.Combine(AppContext.BaseDirectory, "Logs", "ErrorReport.log");
+            if (File.Exists(lLog))
+            {
+                File.Delete(lLog);
+            }
+            Execute("ALTER TABLE SdlRateNames RENAME TO SdlRateNamesGone");
+            try
+            {
+                await Assert.ThrowsAsync<Exception>(() => new ReservationBy().ReservationListReport(mStart, mEnd, AllStatuses()));
+            }
+            finally
+            {
+                Execute("ALTER TABLE SdlRateNamesGone RENAME TO SdlRateNames");
+            }
+            string lEntry = File.ReadAllText(lLog);
+            Assert.Contains("venue " + VenueID + ": fetchReservationData failed: SELECT", lEntry);
+            Assert.Contains("SdlRateNames", lEntry);
         }
     }
 }
