@@ -50,6 +50,10 @@ namespace TorteBex.Tests
             Insert("SdlCurrencies", new { CurrencyNumber = 840, Symbol = "$" });
             Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO1", InvoiceNumber = "INV1", SupplierID = 20, StorageAreaID = 1, ReceivingUserID = 3, DateTimeReceived = Seed.Arrival, DateCreated = Seed.Arrival, InvoiceAmount = 230m, DiscountAmount = 0m, DeliveryCost = 0m });
             Insert("SdlGoodsReceivedDetail", new { GoodsID = 1, OrderNumber = "PO1", ProductID = 200, NumUnitsReceived = 10m, UnitPrice = 20m, TaxPerc = 15m, NumUnitsReturned = 0m });
+            // Cases of 12 bottles: 2.5 cases are 2 cases and 6 bottles.
+            Insert("SdlProducts", new { ProductID = 410, ProductTypeID = 2, Name = "Wine case", StockItem = true, SalesQuantity = 12m, SmallUnitsProductID = 411 });
+            Insert("SdlProducts", new { ProductID = 411, ProductTypeID = 2, Name = "Wine bottle", StockItem = true, SalesQuantity = 1m, IsSmallProduct = true });
+            Insert("SdlGoodsReceivedDetail", new { GoodsID = 3, OrderNumber = "PO1", ProductID = 410, NumUnitsReceived = 2.5m, UnitPrice = 120m, TaxPerc = 0m, NumUnitsReturned = 0m });
             Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO2", InvoiceNumber = "INV2", SupplierID = 21, StorageAreaID = 1, ReceivingUserID = 4, DateTimeReceived = Seed.Arrival.AddDays(-1), DateCreated = Seed.Arrival, InvoiceAmount = 50m, CurrencyNumber = 840, ForeignRate = 18m });
             Insert("SdlGoodsReceivedDetail", new { GoodsID = 2, OrderNumber = "PO2", ProductID = 100, NumUnitsReceived = 5m, UnitPrice = 10m, TaxPerc = 0m, NumUnitsReturned = 1m });
         }
@@ -62,6 +66,7 @@ namespace TorteBex.Tests
             var lOne = await new TorteBex.POS_And_Stock.GoodsReceived().SelectedGoodsReceivedReport("po1");
             Assert.Equal("Acme Travel", row(lOne, "10/03/2026 00:00")[8]);
             Assert.Equal(new[] { "Dinner", "10.0000 x Units", "", "R 20.00", "15.0000%", "R 30.00", "R 200.00", "0.0000 x Units" }, row(lOne, "Dinner"));
+            Assert.Equal(new[] { "Wine case", "2 x Units", "6.0000 x Units" }, row(lOne, "Wine case").Take(3));
             Assert.DoesNotContain(lOne.Sheets[0].Rows, r => r.Contains("PO2"));
 
             // By supplier Acme's order comes first, by date Zeta's (received a day earlier); the
