@@ -34,19 +34,11 @@ namespace TorteBex
 
         #region Sheets
 
-        /// <summary>Adds a sheet under a valid, unique name: at most 31 characters, none of : \ / ? * [ ].</summary>
+        /// <summary>Adds a sheet under a valid name: at most 31 characters, none of : \ / ? * [ ].</summary>
         public void addSheet(string pName)
         {
-            string lName = new string((pName ?? "").Where(c => ":\\/?*[]".IndexOf(c) < 0).ToArray()).Trim();
-            lName = lName.Length == 0 ? "Sheet" : lName;
-            lName = lName.Length > 31 ? lName.Substring(0, 31) : lName;
-            string lUnique = lName;
-            for (int i = 2; mWorkbook.Worksheets.Contains(lUnique); i++)
-            {
-                string lSuffix = " (" + i + ")";
-                lUnique = (lName.Length + lSuffix.Length > 31 ? lName.Substring(0, 31 - lSuffix.Length) : lName) + lSuffix;
-            }
-            mColumnHeaderRows[mWorkbook.Worksheets.Add(lUnique)] = new List<int>();
+            string lName = new string(pName.Where(c => ":\\/?*[]".IndexOf(c) < 0).ToArray()).Trim();
+            mColumnHeaderRows[mWorkbook.Worksheets.Add(lName.Length > 31 ? lName.Substring(0, 31) : lName)] = new List<int>();
         }
 
         public void setActiveSheet(int pSheet)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
@@ -27,12 +26,8 @@ namespace Wrapper
 
         public async Task<T> PostAsync<T>(string pRoute, object pBody)
         {
-            if (!BaseAddresses.TryGetValue(mApi, out string lBaseAddress))
-            {
-                throw new InvalidOperationException("No base address is set for " + mApi);
-            }
             StringContent lContent = new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json");
-            using (HttpResponseMessage lResponse = await mClient.PostAsync(lBaseAddress.TrimEnd('/') + pRoute, lContent))
+            using (HttpResponseMessage lResponse = await mClient.PostAsync(BaseAddresses[mApi].TrimEnd('/') + pRoute, lContent))
             {
                 lResponse.EnsureSuccessStatusCode();
                 return JsonConvert.DeserializeObject<T>(await lResponse.Content.ReadAsStringAsync());
