@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Xunit;
-using Xunit.Abstractions;
 using static TorteBex.Tests.TestDatabase;
 
 namespace TorteBex.Tests
