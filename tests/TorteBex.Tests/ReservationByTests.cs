@@ -137,6 +137,25 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public async Task ASettledPeriodKeepsItsGrandTotalsAndAnEmptyOneHasNone()
+        {
+            Reset();
+            Seed.Lookups();
+            Insert("SdReservations", new { ReservationID = 1005, VenueID = VenueID, ProductID = 100, ContactID = 51, Agent_AccountID = 21, ReservationStatusID = 2, DateArrival = mStart, DateDepart = mEnd, DateCreated = mStart, Adults = 1 });
+            Insert("SdTransactions", new { TransactionID = 1, ReservationID = 1005, VenueID = VenueID, ProductID = 100, Amount = 800m, DateCreated = mStart, DateEffective = mStart });
+            Insert("SdTransactions", new { TransactionID = 2, ReservationID = 1005, VenueID = VenueID, LevyID = 1, Amount = 20m, DateCreated = mStart, DateEffective = mStart });
+            Insert("SdTransactions", new { TransactionID = 3, ReservationID = 1005, VenueID = VenueID, PaymentTypeID = 2, Amount = -820m, DateCreated = mStart, DateEffective = mStart });
+
+            var lRows = (await new ReservationBy().ReservationByPayResponsibilityReport(mStart, mEnd, 21, false, true, false, false, AllStatuses())).Sheets[0].Rows;
+
+            var lHeader = lRows.First(r => r.Contains("Folio"));
+            Assert.Equal("R 820.00", cell(lRows.First(r => r.Contains("Grand Total")), lHeader, "Nett Revenue"));
+            Assert.Contains("R 800.00", lRows.First(r => r.Contains("Grand Total Charges")));
+            var lEmpty = await new ReservationBy().ReservationByPayResponsibilityReport(mEnd.AddDays(5), mEnd.AddDays(6), 21, false, true, false, false, AllStatuses());
+            Assert.DoesNotContain(lEmpty.Sheets[0].Rows, r => r.Any(c => c.StartsWith("Grand Total")));
+        }
+
+        [Fact]
         public async Task ExtraColumnsShowTheReservationsDetails()
         {
             Reset();

@@ -1313,13 +1313,13 @@ namespace TorteBex.Reservations
 		}
 
 		/// <summary>
-		/// Writes nothing when the money totals add up to zero, so a report with no charges or
+		/// Writes nothing when every money total is zero, so a report with no charges or
 		/// payments has no grand total line. Guest counts and nights are not part of this check.
 		/// </summary>
 		private void printGrandTotal()
 		{
-			if ((mTotalAccom + mTotalConf + mTotalCharges + mTotalPayments + mTotalExpenses + mTotalLevies + mTotalCommissions
-				+ mTotalPackageExtras + mTotalRefund) == 0)
+			if (mTotalAccom == 0 && mTotalConf == 0 && mTotalCharges == 0 && mTotalPayments == 0 && mTotalExpenses == 0
+				&& mTotalLevies == 0 && mTotalCommissions == 0 && mTotalPackageExtras == 0 && mTotalRefund == 0)
 			{
 				return;
 			}
