@@ -76,6 +76,8 @@ namespace TorteBex.Tests
             document(1, 2, "TaxInvoice", 20, "{InvoiceID:501,ResID:1000,AccID:20,Debtor:'Acme Travel',DueDate:'2026-03-10',Reference:'R1',Lines:[{Created:'2026-03-10',Effective:'2026-03-10',Code:'4000',Description:'Accommodation',Comments:'',Quantity:3,Tax:117.39,Exclusive:782.61,Total:900.00},{Created:'2026-03-11',Effective:'2026-03-11',Code:'4100',Description:'Dinner',Comments:'',Quantity:1,Tax:19.57,Exclusive:130.43,Total:150.00}]}");
             document(2, 2, "RetainedCredit", 20, "{InvoiceID:601,ResID:1000,AccID:20,Debtor:'Acme Travel',Date:'2026-03-12',DateCreated:'2026-03-12',DateEffective:'2026-03-12',GLCode:'2000',Description:'Credit',Qty:1,ReportTax:15.00,ReportTotal:115.00}");
             document(3, 2, "RetainedCredit", 21, "{InvoiceID:602,ResID:1001,AccID:21,Debtor:'Zeta Tours',Date:'2026-03-12',DateCreated:'2026-03-12',DateEffective:'2026-03-12',GLCode:'2000',Description:'Credit',Qty:1,ReportTax:30.00,ReportTotal:230.00}");
+            // A later credit of a debtor already written: summarised, it joins Acme's row and leaves no row of its own.
+            document(5, 2, "RetainedCredit", 20, "{InvoiceID:603,ResID:1000,AccID:20,Debtor:'Acme Travel',Date:'2026-03-13',DateCreated:'2026-03-13',DateEffective:'2026-03-13',GLCode:'2000',Description:'Credit',Qty:1,ReportTax:6.00,ReportTotal:46.00}");
             document(4, 2, "Payment", 20, "{InvoiceID:501,ResID:1000,AccID:20,Debtor:'Acme Travel',PaymentTypeID:2,DateCreated:'2026-03-12',DateEffective:'2026-03-12',BankDate:'2026-03-12',IssueDateString:'12/03/2026',GLCode:'1000',GLDesc:'Bank',Reference:'P1',Qty:1,Total:-500.00}");
 
             var lReport = await new TorteBex.Accounting_Close_and_Post.SelectedCompany().SelectedCompanyReport(2, pSummarise, new DateTime(2026, 3, 31), 1000m, pAccount);
@@ -85,12 +87,17 @@ namespace TorteBex.Tests
             Assert.Contains(lRows, r => r.Contains("\"Acme Travel\"") && (r.LastOrDefault() == "R 1,050.00" || r.LastOrDefault() == "R 900.00"));
             Assert.Equal(pAccount > 0 ? 0 : 1, lRows.Count(r => r.Contains("\"Zeta Tours\"")));
             // Retained credits: each debtor once, Zeta Tours too when all accounts are summarised.
-            Assert.Contains(lRows, r => r.Contains("\"Acme Travel\"") && r.LastOrDefault() == "R 115.00");
+            Assert.Contains(lRows, r => r.Contains("\"Acme Travel\"") && r.LastOrDefault() == (pSummarise ? "R 161.00" : "R 115.00"));
             Assert.Equal(pAccount > 0 ? 0 : 1, lRows.Count(r => r.Contains("\"Zeta Tours\"") && r.LastOrDefault() == "R 230.00"));
+            if (pSummarise)
+            {
+                var lCreditsTotal = lRows[lRows.FindIndex(r => r.Contains("\"Zeta Tours\"") && r.LastOrDefault() == "R 230.00") + 1];
+                Assert.Equal(new[] { "Total", "R 1,441.00" }, lCreditsTotal.Skip(lRows.First(r => r.Contains("Amount (Excl.)")).IndexOf("Amount (Excl.)")));
+            }
             string lGrand = lRows.First(r => r.Contains("Grand Total")).Last();
             string lClosing = lRows.First(r => r.Contains("Closing Balance")).Last();
-            Assert.Equal(pAccount > 0 ? "R 1,665.00" : "R 1,895.00", lGrand);
-            Assert.Equal(pAccount > 0 ? "R 2,665.00" : "R 2,895.00", lClosing);
+            Assert.Equal(pAccount > 0 ? "R 1,711.00" : "R 1,941.00", lGrand);
+            Assert.Equal(pAccount > 0 ? "R 2,711.00" : "R 2,941.00", lClosing);
         }
 
         private static void document(int pId, int pExportID, string pType, int pAccountID, string pJson)

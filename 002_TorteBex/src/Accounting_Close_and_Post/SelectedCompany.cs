@@ -272,6 +272,10 @@ namespace TorteBex.Accounting_Close_and_Post
                         continue;
                     }
                     resID = Convert.ToInt32(itm["ResID"]);
+                    if (vIsSummary && atSeasonalList.Contains(getDebtor(itm["Debtor"].ToString())))
+                    {
+                        continue;
+                    }
                     mCol = 1;
                     mRow++;
                     if (vIsSummary)
@@ -279,10 +283,6 @@ namespace TorteBex.Accounting_Close_and_Post
                         decimal vTax, vExcl, vTotal;
                         vTax = vExcl = vTotal = 0;
                         string debtor = getDebtor(itm["Debtor"].ToString());
-                        if (atSeasonalList.Contains(debtor))
-                        {
-                            continue;
-                        }
                         atSeasonalList.Add(debtor);
                         // The inner scan sums every retained credit with the same debtor name
                         // across the whole list, not only the following rows. For example, two
