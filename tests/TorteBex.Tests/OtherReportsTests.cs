@@ -61,6 +61,8 @@ namespace TorteBex.Tests
             var lGrand = row(lReport, "Grand Total");
             Assert.Equal("4", lGrand[lHeader.IndexOf("Room Nights")]);
             Assert.Equal("R 1,200.00", lGrand[lHeader.IndexOf("Nett Amount")]);
+            // The year-back bed nights add up under the grand total, and its fluctuations follow from them.
+            Assert.Equal(new[] { "0", "4", "100.00%", "150.00%", "250.00%" }, lGrand.Skip(lHeader.IndexOf("2024")).Take(5));
             Assert.Equal("9", row(lReport, "South Africa", 2, 0)[lHeader.IndexOf("Bed Nights")]);
         }
 

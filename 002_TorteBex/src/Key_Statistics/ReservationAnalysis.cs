@@ -640,7 +640,9 @@ namespace TorteBex.Key_Statistics
                 // The comparison bed nights come from the group's last detail row. Every row in a
                 // group carries the same group-wide figure, so the value is taken once rather than
                 // summed.
+                mExcelView.setCellFormat(mRow, mCol, "0");
                 mExcelView.setCellValue(mRow, mCol++, R.PreviousYearsBedNights[0].BedNights);
+                mExcelView.setCellFormat(mRow, mCol, "0");
                 mExcelView.setCellValue(mRow, mCol++, R.PreviousYearsBedNights[1].BedNights);
 
 
