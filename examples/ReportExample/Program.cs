@@ -17,6 +17,8 @@ DateTime lStart = args.Length > 1 ? DateTime.ParseExact(args[1], "yyyy-MM-dd", C
 DateTime lEnd = args.Length > 2 ? DateTime.ParseExact(args[2], "yyyy-MM-dd", CultureInfo.InvariantCulture) : lStart.AddDays(1);
 string lSchema = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "001_BelraBex", "database", "schema.sql");
 
+// The reports write dates as dd/MM/yyyy text, so they run under a dd/MM culture (see README).
+CultureInfo.CurrentCulture = new CultureInfo("en-GB");
 DatabaseHandler.ProviderFactory = TSqlProviderFactory.Instance;
 DatabaseHandler.ConnectionString = TSqlDatabase.Create(lServer, "tortebex_example", lSchema);
 using (NpgsqlConnection lConnection = new NpgsqlConnection(DatabaseHandler.ConnectionString))
