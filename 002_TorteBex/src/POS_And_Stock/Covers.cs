@@ -64,8 +64,8 @@ namespace TorteBex.POS_And_Stock
 
         /// <summary>
         /// Writes the header, then every tab row with running subtotals and totals. Subtotal rows
-        /// rely on the query returning rows with the same date next to each other; rows from one
-        /// day split by another day produce more than one subtotal for that day.
+        /// rely on the query returning rows with the same date next to each other, so it orders
+        /// them by day first.
         /// </summary>
         private async Task printCovers()
         {
@@ -94,7 +94,7 @@ namespace TorteBex.POS_And_Stock
                 // with none of a kind gets NULL there, which the reader below is relied on to turn
                 // into zero. The outer join and GROUP BY keep one row per tab, restricted to tabs
                 // with at least one transaction on a known POS terminal.
-                string lSQLCommand = "SELECT P.Name,(P.Open_POSTerminalID) AS Terminal,P.DateCreated,P.Covers,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ProductID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Amount,(SELECT SUM(Amount - Tax1) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ProductID IS NOT NULL AND Cancel_TransactionID IS NULL) AS AmountExcl,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ExpenseTypeID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Expenses,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.PaymentTypeID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Payments,(SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + SdlCache.GetSharedTableName("SdUsers") + " U WITH (NOLOCK) WHERE U.UserID=P.UserID) AS UserName,(SELECT PR.Name FROM SdlPOSRevenueCentres PR WITH (NOLOCK) WHERE PR.POSRevenueId =  (SELECT RevGroup FROM SdPOSTerminals PTS WITH (NOLOCK) WHERE PTS.TerminalNo = P.Open_POSTerminalID)) AS RevenueCentre FROM SdPosTabs P WITH (NOLOCK) LEFT OUTER JOIN SdTransactions T WITH (NOLOCK) ON P.PosTabID = T.PosTabID WHERE (P.DateCreated >= @StartDate AND P.DateCreated <= @EndDate) AND T.Cancel_TransactionID IS NULL AND P.IsDeleted = " + DatabaseHandler.SQLBoolean(false) + " AND (((T.POSTerminalIDs IS NOT NULL) AND (T.POSTerminalIDs IN (SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR ((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NOT NULL) AND (T.TerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR ((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NULL) AND (P.Open_POSTerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK))))) GROUP BY P.PosTabID, P.Name, P.Open_POSTerminalID, P.UserID, P.DateCreated, P.Covers ORDER BY RevenueCentre, Terminal, UserName";
+                string lSQLCommand = "SELECT P.Name,(P.Open_POSTerminalID) AS Terminal,P.DateCreated,P.Covers,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ProductID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Amount,(SELECT SUM(Amount - Tax1) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ProductID IS NOT NULL AND Cancel_TransactionID IS NULL) AS AmountExcl,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.ExpenseTypeID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Expenses,(SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.PosTabID=P.PosTabId AND SdTransactions.PaymentTypeID IS NOT NULL AND Cancel_TransactionID IS NULL) AS Payments,(SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + SdlCache.GetSharedTableName("SdUsers") + " U WITH (NOLOCK) WHERE U.UserID=P.UserID) AS UserName,(SELECT PR.Name FROM SdlPOSRevenueCentres PR WITH (NOLOCK) WHERE PR.POSRevenueId =  (SELECT RevGroup FROM SdPOSTerminals PTS WITH (NOLOCK) WHERE PTS.TerminalNo = P.Open_POSTerminalID)) AS RevenueCentre FROM SdPosTabs P WITH (NOLOCK) LEFT OUTER JOIN SdTransactions T WITH (NOLOCK) ON P.PosTabID = T.PosTabID WHERE (P.DateCreated >= @StartDate AND P.DateCreated <= @EndDate) AND T.Cancel_TransactionID IS NULL AND P.IsDeleted = " + DatabaseHandler.SQLBoolean(false) + " AND (((T.POSTerminalIDs IS NOT NULL) AND (T.POSTerminalIDs IN (SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR ((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NOT NULL) AND (T.TerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR ((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NULL) AND (P.Open_POSTerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK))))) GROUP BY P.PosTabID, P.Name, P.Open_POSTerminalID, P.UserID, P.DateCreated, P.Covers ORDER BY CAST(P.DateCreated AS DATE), RevenueCentre, Terminal, UserName";
 
                 List<DBParam> lParams = new List<DBParam>();
                 DBParam lDbParam = new DBParam();
@@ -154,13 +154,9 @@ namespace TorteBex.POS_And_Stock
                     inclTotal += DBUtils.SQLObjectGetDecimal(lRow[4]);
 
                     // Per-head income is only taken when both sales and covers are positive, so a
-                    // tab with zero covers never divides by zero. The subtotal adds the per-tab
-                    // averages rather than dividing the day's sales by its covers: tabs of 100
-                    // over 2 and 90 over 3 give 50 + 30 = 80, not 190 / 5 = 38.
-                    if (DBUtils.SQLObjectGetDecimal(lRow[4]) > 0 && DBUtils.SQLObjectGetId(lRow[3]) > 0)
-                    {
-                        avePerHeadSubTotal += (DBUtils.SQLObjectGetDecimal(lRow[4]) / DBUtils.SQLObjectGetId(lRow[3]));
-                    }
+                    // day with zero covers never divides by zero. The subtotal divides the day's
+                    // sales by its covers: tabs of 100 over 2 and 90 over 3 give 190 / 5 = 38.
+                    avePerHeadSubTotal = (inclSubTotal > 0 && coversSubTotal > 0) ? inclSubTotal / coversSubTotal : 0;
 
                     mCol++;
                     //AmountExcl
@@ -223,10 +219,9 @@ namespace TorteBex.POS_And_Stock
                             coversSubTotal = 0;
 
                             countDateRows = 0;
-                            // The day's per-head figure is folded into the grand total before
-                            // being cleared, so the grand per-head total is the sum of all per-tab
-                            // averages.
-                            avePerHeadTotal += avePerHeadSubTotal;
+                            // The grand per-head total is likewise the sales so far over the
+                            // covers so far.
+                            avePerHeadTotal = (inclTotal > 0 && coversTotal > 0) ? inclTotal / coversTotal : 0;
                             avePerHeadSubTotal = 0;
                             lTotalsCount++;
                         }
@@ -251,7 +246,7 @@ namespace TorteBex.POS_And_Stock
                         paymentSubTotal = 0;
                         coversSubTotal = 0;
 
-                        avePerHeadTotal += avePerHeadSubTotal;
+                        avePerHeadTotal = (inclTotal > 0 && coversTotal > 0) ? inclTotal / coversTotal : 0;
                         avePerHeadSubTotal = 0;
                         lTotalsCount++;
                         countDateRows = 0;
