@@ -64,6 +64,8 @@ namespace TorteBex.Tests
             orders();
             var lOne = await new TorteBex.POS_And_Stock.GoodsReceived().SelectedGoodsReceivedReport("po1");
             Assert.Equal("Acme Travel", row(lOne, "10/03/2026 00:00")[8]);
+            // Invoice Total (Incl.): dinner 200 with 15% tax and wine 300 without.
+            Assert.Equal("R 530.00", row(lOne, "10/03/2026 00:00")[11]);
             Assert.Equal(new[] { "Dinner", "10.0000 x Units", "", "R 20.00", "15.0000%", "R 30.00", "R 200.00", "0.0000 x Units" }, row(lOne, "Dinner"));
             Assert.Equal(new[] { "Wine case", "2 x Units", "6.0000 x Units" }, row(lOne, "Wine case").Take(3));
             Assert.DoesNotContain(lOne.Sheets[0].Rows, r => r.Contains("PO2"));
@@ -114,17 +116,22 @@ namespace TorteBex.Tests
             Insert("SxInvoiceTransaction", new { InvoiceID = 501, TransactionID = 1, Amount = 900m });
             Insert("SxInvoiceTransaction", new { InvoiceID = 501, TransactionID = 2, Amount = 150m });
             Insert("SxInvoiceTransaction", new { InvoiceID = 501, TransactionID = 3, Amount = -500m, IsPayment = true });
-            // By effective date (0) and by created date (1).
+            Insert("SdInvoices", new { InvoiceID = 502, ReservationID = 1001, UserID = 3, IssueDate = Seed.Arrival, DateCreated = Seed.Arrival, IsCancelled = true, CancelDate = Seed.Arrival.AddDays(1) });
+            // By effective date (0) and by created date (1), one instance building both.
+            var lInvoices = new TorteBex.Invoices.InvoiceDetails();
             for (int lByDate = 0; lByDate < 2; lByDate++)
             {
-                var lReport = await new TorteBex.Invoices.InvoiceDetails().GetInvoiceDetailsReport(Seed.Arrival, Seed.Arrival.AddDays(3), lByDate, true);
+                var lReport = await lInvoices.GetInvoiceDetailsReport(Seed.Arrival, Seed.Arrival.AddDays(3), lByDate, true);
+                Assert.Equal(new[] { 1 }, lReport.Sheets[0].ColumnHeaderRows);
+                Assert.DoesNotContain(lReport.Sheets[0].Rows, r => r.Contains("502"));
                 Assert.Equal(new[] { "501", "ESD-1", "13/03/2026", "13/03/2026", "Ann", "1000", "10/03/2026", "13/03/2026", "3", "Smith - John", "Acme Travel",
                     "R 0.00", "R 0.00", "R 913.04", "R 0.00", "R 136.96", "R 1,050.00", "-R 500.00", "R 0.00", "R 0.00", "R 550.00", "18.5" }, row(lReport, "501"));
                 Assert.Equal("R 550.00", row(lReport, "Total")[20]);
             }
-            // Cancelled invoices (2): none, as no other period has any invoice.
+            // Cancelled invoices (2): those cancelled in the period.
             var lCancelled = await new TorteBex.Invoices.InvoiceDetails().GetInvoiceDetailsReport(Seed.Arrival, Seed.Arrival.AddDays(3), 2, true);
-            Assert.Contains(lCancelled.Sheets[0].Rows, r => r.Contains("No Values were returned."));
+            Assert.Equal("502", Row(lCancelled, 2)[0]);
+            Assert.DoesNotContain(lCancelled.Sheets[0].Rows, r => r.Contains("501"));
             var lNone = await new TorteBex.Invoices.InvoiceDetails().GetInvoiceDetailsReport(Seed.Arrival.AddDays(5), Seed.Arrival.AddDays(6), 0, false);
             Assert.Contains(lNone.Sheets[0].Rows, r => r.Contains("No Values were returned."));
         }

@@ -46,8 +46,8 @@ namespace TorteBex.Invoices
         /// </summary>
         private int mCol = 1;
         /// <summary>
-        /// Row cursor. It points at the next free row and is only ever moved forward, by the
-        /// header, each data row and the closing row.
+        /// Row cursor. It points at the next free row and, once a report has started at row 1, is
+        /// only moved forward, by the header, each data row and the closing row.
         /// </summary>
         private int mRow = 1;
         private ClosedXML mExcelView;
@@ -61,8 +61,9 @@ namespace TorteBex.Invoices
             bool pIncludeESD)
         {
             // A new workbook is created on every call, so cells from an earlier report never carry
-            // over into this one.
+            // over into this one, and its rows start again from the top.
             mExcelView = new ClosedXML("Invoice Details");
+            mRow = 1;
 
             List<string> description = new List<string>
             {
@@ -387,11 +388,11 @@ namespace TorteBex.Invoices
                     DatabaseHandler.SQLBoolean(true) + " AND IT.IsCancelled = " + DatabaseHandler.SQLBoolean(false) +
                     " AND T.Cancel_TransactionID IS NULL ) AS AllocatedAmount";
                 // The date clause is joined with AND to the filter on the invoice's own
-                // IsCancelled flag, so only invoices not marked cancelled are listed, whichever
-                // date is chosen.
+                // IsCancelled flag: the cancel date lists the invoices marked cancelled, the other
+                // dates those not marked cancelled.
                 strQuery += " FROM SdInvoices WITH (NOLOCK) " +
                             " WHERE " + pDateStr + " AND SdInvoices.IsCancelled = " +
-                            DatabaseHandler.SQLBoolean(false);
+                            DatabaseHandler.SQLBoolean(pDateStr.Contains("SdInvoices.CancelDate"));
 
                 List<DBParam> dRefParam = new List<DBParam>();
                 DBParam param = new DBParam();

@@ -177,9 +177,9 @@ namespace TorteBex.POS_And_Stock
                         SdhProductModel product = null;
 
                         int productId = lMainProduct.ProductID;
-                        // Quantity sold is cast with Convert.ToInt32, which rounds fractional sums
-                        // and throws on NULL, so the summed quantity must be present.
-                        decimal lQtySold = Convert.ToInt32(lD["QuantitySold"]);
+                        // Quantity sold keeps any fraction; Convert.ToDecimal throws on NULL, so the
+                        // summed quantity must be present.
+                        decimal lQtySold = Convert.ToDecimal(lD["QuantitySold"]);
                         decimal lCurOnHand = DBUtils.SQLObjectGetDecimal(lD["UnProcessesQuantity"]);
 
                         // check if small product variant, if so refer to master product when reporting

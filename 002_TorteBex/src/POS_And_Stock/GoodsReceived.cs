@@ -312,13 +312,15 @@ namespace TorteBex.POS_And_Stock
                     foreach (DataRow detailsRow in detailsRows)
                     {
                         // Line value is net of returns: units received (col 2) minus units
-                        // returned (col 5), times unit price (col 3). E.g. 10 received, 2 returned
-                        // at 4.50 gives 36.00. This total ignores tax, discount and delivery cost.
+                        // returned (col 5), times unit price (col 3), plus the line's tax
+                        // percentage (col 4). E.g. 10 received, 2 returned at 4.50 and 15% gives
+                        // 41.40. This total ignores discount and delivery cost.
                         decimal pnUnitsReceived
                             = DBUtils.SQLObjectGetDecimal(detailsRow[2]) -
                                DBUtils.SQLObjectGetDecimal(detailsRow[5]);
+                        decimal lineTaxPerc = DBUtils.SQLObjectGetDecimal(detailsRow[4]);
                         totalIncl += pnUnitsReceived *
-                                      DBUtils.SQLObjectGetDecimal(detailsRow[3]);
+                                      DBUtils.SQLObjectGetDecimal(detailsRow[3]) * (1 + (lineTaxPerc > 0 ? lineTaxPerc / 100 : 0));
                     }
                     // grab fields
                     int currencyNumber = headerRow[13] == DBNull.Value ? -1
@@ -430,8 +432,8 @@ namespace TorteBex.POS_And_Stock
                     excelView.setCellValue(row, 12, totalIncl);
                     if (currencyNumber > 0)
                     {
-                        excelView.setColFormat(13, excelView.getCurrencyFormat(currencySymbol));
-                        // Foreign total is the local net total times the stored rate, e.g. 36.00
+                        excelView.setCellFormat(row, 13, excelView.getCurrencyFormat(currencySymbol));
+                        // Foreign total is the local inclusive total times the stored rate, e.g. 36.00
                         // at a rate of 0.5 gives 18.00.
                         excelView.setCellValue(row, 13, totalIncl *
                                                         DBUtils.SQLObjectGetDecimal(headerRow[14]));
