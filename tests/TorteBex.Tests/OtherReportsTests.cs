@@ -47,6 +47,10 @@ namespace TorteBex.Tests
             Seed.Reservations();
             // Acme's stay a year back: 2 nights, 2 adults.
             Insert("SdReservations", new { ReservationID = 900, VenueID = VenueID, ProductID = 100, ContactID = 50, Other_AccountID = 20, ReferalID = 5, ReservationStatusID = 5, ReservationTypeID = 1, DateArrival = Seed.Arrival.AddYears(-1), DateDepart = Seed.Arrival.AddYears(-1).AddDays(2), Adults = 2 });
+            // Zeta's stay a year back, with no business source: 2 nights, 1 adult. Acme's no-show and its stay at another venue do not count.
+            Insert("SdReservations", new { ReservationID = 901, VenueID = VenueID, ProductID = 100, Other_AccountID = 21, ReservationStatusID = 5, ReservationTypeID = 1, DateArrival = Seed.Arrival.AddYears(-1), DateDepart = Seed.Arrival.AddYears(-1).AddDays(2), Adults = 1 });
+            Insert("SdReservations", new { ReservationID = 902, VenueID = VenueID, ProductID = 100, Other_AccountID = 20, ReservationStatusID = 5, ReservationTypeID = 1, DateArrival = Seed.Arrival.AddYears(-1), DateDepart = Seed.Arrival.AddYears(-1).AddDays(2), Adults = 2, NoShow = true });
+            Insert("SdReservations", new { ReservationID = 903, VenueID = 2, ProductID = 100, Other_AccountID = 20, ReservationStatusID = 5, ReservationTypeID = 1, DateArrival = Seed.Arrival.AddYears(-1), DateDepart = Seed.Arrival.AddYears(-1).AddDays(2), Adults = 2 });
 
             var lReport = await new TorteBex.Key_Statistics.ReservationAnalysis().ReservationAnalysisReport(Seed.Arrival, Seed.Arrival.AddDays(2), true, new List<TypeStruct> { new TypeStruct { TypeID = 1 } });
 
@@ -64,6 +68,17 @@ namespace TorteBex.Tests
             // The year-back bed nights add up under the grand total, and its fluctuations follow from them.
             Assert.Equal(new[] { "0", "4", "100.00%", "150.00%", "250.00%" }, lGrand.Skip(lHeader.IndexOf("2024")).Take(5));
             Assert.Equal("9", row(lReport, "South Africa", 2, 0)[lHeader.IndexOf("Bed Nights")]);
+            // Mary's stay has no business source; Zeta's year-back stay has none either and joins her group.
+            Assert.Equal("2", lReport.Sheets[1].Rows.Last(r => r.Count > 0 && r[0] == "")[lHeader.IndexOf("2025")]);
+            // Acme and Zeta share the company source Corporate: both year-back stays count for it.
+            Assert.Equal("6", row(lReport, "Corporate", 3, 1)[lHeader.IndexOf("2025")]);
+
+            // A fractional nett total under a comma-decimal culture: 900 of 1,200.50.
+            Execute("UPDATE SdTransactions SET Amount = 300.5 WHERE TransactionID = 5");
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            lReport = await new TorteBex.Key_Statistics.ReservationAnalysis().ReservationAnalysisReport(Seed.Arrival, Seed.Arrival.AddDays(2), true, new List<TypeStruct> { new TypeStruct { TypeID = 1 } });
+            Assert.Equal("74,97%", row(lReport, "Acme Travel")[lHeader.IndexOf("% of Nett")]);
+            Assert.Equal("100,00%", row(lReport, "Grand Total")[lHeader.IndexOf("% of Nett")]);
         }
 
         [Theory]
@@ -100,6 +115,13 @@ namespace TorteBex.Tests
             string lClosing = lRows.First(r => r.Contains("Closing Balance")).Last();
             Assert.Equal(pAccount > 0 ? "R 1,711.00" : "R 1,941.00", lGrand);
             Assert.Equal(pAccount > 0 ? "R 2,711.00" : "R 2,941.00", lClosing);
+            if (pSummarise)
+            {
+                // A document that cannot be read fails the report rather than leaving it out.
+                document(6, 2, "Payment", 20, "{InvoiceID:502,");
+                var lError = await Assert.ThrowsAsync<Exception>(() => new TorteBex.Accounting_Close_and_Post.SelectedCompany().SelectedCompanyReport(2, pSummarise, new DateTime(2026, 3, 31), 1000m, pAccount));
+                Assert.Equal("Could not generate report", lError.Message);
+            }
         }
 
         private static void document(int pId, int pExportID, string pType, int pAccountID, string pJson)

@@ -166,6 +166,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 List<JObject> objList = new List<JObject>();
                 // The third argument asks for line detail unless the layout is Summary.
                 BelraBex.GarletorAccountingExports.TaxInvoices(false, ref objList, (vReportType != reportType.Summary), vFromExportId, vExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 // Rows are collapsed to one per invoice only when the layout is not Detailed and
                 // the caller asked for summarising.
                 bool vIsSummary = ((vReportType != reportType.Detailed) && pSummarise);
@@ -262,6 +263,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 errMsg = "";
                 objList = new List<JObject>();
                 BelraBex.GarletorAccountingExports.RetainedCredits(false, ref objList, vFromExportId, vExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 // This list holds the debtors already written in summary mode. It makes sure each
                 // debtor gets only one combined retained-credit row.
                 List<string> atSeasonalList = new List<string>();
@@ -378,6 +380,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 // One payment list feeds the deposit, other-payment, refund, gratuity and
                 // commission sections. Each section picks its own rows from it.
                 BelraBex.GarletorAccountingExports.Payments(false, ref objList, vFromExportId, pExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 // Deposits and other payments are complementary filters over the same list, so a
                 // payment shows in exactly one of the two (see getPayments).
                 getPayments(true, ref mRow, ref mCol, excelView, objList, ref vRunningBal, pCloseDate);
@@ -632,6 +635,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 errMsg = "";
                 objList = new List<JObject>();
                 BelraBex.GarletorAccountingExports.ExpenseAllocations(false, ref objList, vFromExportId, vExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 decimal vTempVExpenseAllocatedTotal = 0;
                 foreach (JObject itm in objList)
                 {
@@ -696,6 +700,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 List<JObject> objList1 = new List<JObject>();
                 // A second list is filled by this call as well. Only the first list is read below.
                 BelraBex.GarletorAccountingExports.CreditNotes(false, ref objList, ref objList1, (vReportType != reportType.Summary), vFromExportId, pExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 decimal vTempVCreditNoteTotal = 0;
                 foreach (JObject itm in objList)
                 {
@@ -766,6 +771,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 errMsg = "";
                 objList = new List<JObject>();
                 BelraBex.GarletorAccountingExports.SupplierInvoices(false, ref objList, vFromExportId, vExportId, out errMsg, mSelectedAccountID);
+                if (errMsg != "") { throw new Exception(errMsg); }
                 decimal vTempVTotal1 = 0;
                 foreach (JObject itm in objList)
                 {

@@ -7,6 +7,7 @@ using BelraBex;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -184,9 +185,9 @@ namespace TorteBex.Key_Statistics
                 mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                 mExcelView.setCellValue(mRow, mCol++, (repDetail.NetAmount));
                 mExcelView.setColFormat(mCol, "0.00%");
-                // Net share divides this row's net amount by the shared grand total. A total of
-                // zero or less is replaced by 1.
-                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol-1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString());
+                // Net share divides this row's net amount by the shared grand total, written with
+                // the '.' decimal point formula text needs. A total of zero or less is replaced by 1.
+                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol-1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString(CultureInfo.InvariantCulture));
                 
                 // Skips the comparison and fluctuation columns, which detail rows leave blank.
                 mCol++;
@@ -409,12 +410,14 @@ namespace TorteBex.Key_Statistics
                                 "\n\t\t\t\t\t\tWHERE ((Year1Res.DateDepart > @compareYear1Start) AND (Year1Res.DateArrival <= @compareYear1End))" +
                                 "\n\t\t\t\t\t\tAND (Year1Res.IsConference = 0)" +
                                 "\n\t\t\t\t\t\tAND (Year1Res.IsActive = 1) " +
-                                "\n\t\t\t\t\t\tAND (Year1Res.ReservationStatusID <> " +(int)EnuReservationStatusType.Cancelled +") AND (Year1Res.IsConfRoom = 0)";
-            // The group key is matched per report type. Account matches treat NULL as -1, so
-            // reservations with no account match each other.
-            if (pType == SuReservationAnalysisReportType.CompanySource) { sqlCmd += "AND (ISNULL(y.Other_AccountID, -1) = ISNULL(Year1Res.Other_AccountID, -1))"; }
-            else if (pType == SuReservationAnalysisReportType.Nationality) { sqlCmd += " AND (SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name FROM " + SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = (SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + nationalityTable ; }
-            else if (pType == SuReservationAnalysisReportType.BusinessSource) { sqlCmd += " AND (SELECT SdlReferals.Name FROM SdlReferals WITH (NOLOCK) WHERE SdlReferals.ReferalID = Year1Res.ReferalID AND Year1Res.ReferalID IS NOT NULL) = " + businessSourceTable; }
+                                "\n\t\t\t\t\t\tAND (Year1Res.ReservationStatusID <> " +(int)EnuReservationStatusType.Cancelled +") AND (Year1Res.IsConfRoom = 0)" +
+                                "\n\t\t\t\t\t\tAND (Year1Res.NoShow = 0) AND (Year1Res.TempStorage = 0) AND (Year1Res.VenueID = @venueID)";
+            // The group key is matched per report type, as the sheet groups its rows. Account
+            // matches treat NULL as -1 and name matches treat NULL as '', so reservations with no
+            // account or no name match each other.
+            if (pType == SuReservationAnalysisReportType.CompanySource) { sqlCmd += " AND (ISNULL(" + companySourceTable.Replace("y.Other_AccountID", "Year1Res.Other_AccountID") + ", '') = ISNULL(" + companySourceTable + ", ''))"; }
+            else if (pType == SuReservationAnalysisReportType.Nationality) { sqlCmd += " AND ISNULL((SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name FROM " + SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = (SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)), '') = ISNULL(" + nationalityTable + ", '')" ; }
+            else if (pType == SuReservationAnalysisReportType.BusinessSource) { sqlCmd += " AND ISNULL((SELECT SdlReferals.Name FROM SdlReferals WITH (NOLOCK) WHERE SdlReferals.ReferalID = Year1Res.ReferalID AND Year1Res.ReferalID IS NOT NULL), '') = ISNULL(" + businessSourceTable + ", '')"; }
             else if (pType == SuReservationAnalysisReportType.BookedBy) { sqlCmd += "AND (ISNULL(y.Other_AccountID, -1) = ISNULL(Year1Res.Other_AccountID, -1))"; }
             sqlCmd += getSelectedParametersString("Year1Res", pProductTypes);
             // Each reservation is grouped by its own dates before the overlap cases are applied,
@@ -436,10 +439,11 @@ namespace TorteBex.Key_Statistics
                                 "\n\t\t\t\t\t\t\tWHERE ((Year2Res.DateDepart > @compareYear2Start) AND (Year2Res.DateArrival <= @compareYear2End))" +
                                 "\n\t\t\t\t\t\t\tAND (Year2Res.IsConference = 0)" +
                                 "\n\t\t\t\t\t\t\tAND (Year2Res.IsActive = 1) " +
-                                "\n\t\t\t\t\t\tAND (Year2Res.ReservationStatusID <> " + (int)EnuReservationStatusType.Cancelled + ") AND (Year2Res.IsConfRoom = 0)";
-            if (pType == SuReservationAnalysisReportType.CompanySource) { sqlCmd += "AND (ISNULL(y.Other_AccountID, -1) = ISNULL(Year2Res.Other_AccountID, -1))"; }
-            else if (pType == SuReservationAnalysisReportType.Nationality) { sqlCmd += " AND (SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name FROM " + SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = (SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + nationalityTable; }
-            else if (pType == SuReservationAnalysisReportType.BusinessSource) { sqlCmd += " AND (SELECT SdlReferals.Name FROM SdlReferals WITH (NOLOCK) WHERE SdlReferals.ReferalID = Year2Res.ReferalID AND Year2Res.ReferalID IS NOT NULL) = " + businessSourceTable; }
+                                "\n\t\t\t\t\t\tAND (Year2Res.ReservationStatusID <> " + (int)EnuReservationStatusType.Cancelled + ") AND (Year2Res.IsConfRoom = 0)" +
+                                "\n\t\t\t\t\t\tAND (Year2Res.NoShow = 0) AND (Year2Res.TempStorage = 0) AND (Year2Res.VenueID = @venueID)";
+            if (pType == SuReservationAnalysisReportType.CompanySource) { sqlCmd += " AND (ISNULL(" + companySourceTable.Replace("y.Other_AccountID", "Year2Res.Other_AccountID") + ", '') = ISNULL(" + companySourceTable + ", ''))"; }
+            else if (pType == SuReservationAnalysisReportType.Nationality) { sqlCmd += " AND ISNULL((SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name FROM " + SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = (SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)), '') = ISNULL(" + nationalityTable + ", '')"; }
+            else if (pType == SuReservationAnalysisReportType.BusinessSource) { sqlCmd += " AND ISNULL((SELECT SdlReferals.Name FROM SdlReferals WITH (NOLOCK) WHERE SdlReferals.ReferalID = Year2Res.ReferalID AND Year2Res.ReferalID IS NOT NULL), '') = ISNULL(" + businessSourceTable + ", '')"; }
             else if (pType == SuReservationAnalysisReportType.BookedBy) { sqlCmd += "AND (ISNULL(y.Other_AccountID, -1) = ISNULL(Year2Res.Other_AccountID, -1))"; }
             sqlCmd += getSelectedParametersString("Year2Res", pProductTypes);
             sqlCmd += " GROUP BY Year2Res.ReservationID,Year2Res.DateArrival, Year2Res.DateDepart) AS Sub1) AS Year2";
@@ -473,6 +477,7 @@ namespace TorteBex.Key_Statistics
                 var parameters = new List<DBParam>();
                 parameters.Add(new DBParam { Name = "@startDate", Value = startTempDate, DBType = DbType.DateTime });
                 parameters.Add(new DBParam { Name = "@endDate", Value = endTempDate, DBType = DbType.DateTime });
+                parameters.Add(new DBParam { Name = "@venueID", Value = SdlCache.ActiveVenue.VenueID, DBType = DbType.Int32 });
 
                 // Each comparison date is clamped to its month again. Year 2 is one year after
                 // year 1, so the day is re-checked for that year's month length.
@@ -614,7 +619,7 @@ namespace TorteBex.Key_Statistics
                 mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                 mExcelView.setCellValue(mRow, mCol++, mGrandTotalNetAmount);
                 mExcelView.setColFormat(mCol, "0.00%");
-                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol-1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString());
+                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol-1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString(CultureInfo.InvariantCulture));
                 mCol++;
             }
             else

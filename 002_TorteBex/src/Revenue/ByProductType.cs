@@ -134,12 +134,12 @@ namespace TorteBex.Revenue
       }
 
 
-      DateTime rThisDayStart = mStartDate;
+      DateTime rThisDayStart = mStartDate.Date;
       // The filters compare inclusively, so the day ends at 23:59:59 rather than at midnight of
       // the next day.
       DateTime rThisDayEnd = mStartDate.Date.AddDays(1).AddSeconds(-1);
 
-      DateTime rThisDayStartLY = mStartDate.AddYears(-1);
+      DateTime rThisDayStartLY = mStartDate.Date.AddYears(-1);
       DateTime rThisDayEndLY = mStartDate.AddYears(-1).Date.AddDays(1).AddSeconds(-1);
 
       DateTime rWordToDateStart = new DateTime(this.mStartDate.Year, this.mStartDate.Month, 1);
