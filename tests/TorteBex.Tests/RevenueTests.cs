@@ -26,6 +26,8 @@ namespace TorteBex.Tests
             // Charged to an account without a reservation, and a casual sale by Ann with neither.
             Insert("SdTransactions", new { TransactionID = 10, AccountID = 20, VenueID = VenueID, ProductID = 200, Amount = 80m, Tax1 = 10m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
             Insert("SdTransactions", new { TransactionID = 11, VenueID = VenueID, UserID = 3, ProductID = 200, Amount = 40m, Tax1 = 5m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
+            // Bob's casual room sale belongs to his row alone.
+            Insert("SdTransactions", new { TransactionID = 12, VenueID = VenueID, UserID = 4, ProductID = 100, Amount = 200m, Tax1 = 26m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
             var lOptions = ReservationByTests.AllStatuses(true);
 
             var lReport = await new TotalRevenueSelected().TotalRevenueSelectedReport(Seed.Arrival, Seed.Arrival.AddDays(2), lOptions);
@@ -44,18 +46,24 @@ namespace TorteBex.Tests
             Assert.Contains("Acme Travel", lRows[lAccounts + 2]);
             Assert.Equal("R 80.00", lRows[lAccounts + 2].Last());
             int lCasual = lRows.FindIndex(r => r.Count == 1 && r[0] == "Casual Sales");
-            Assert.Equal("R 40.00", lRows[lCasual + 2][lRows[lCasual + 1].IndexOf("Nett Revenue")]);
-            Assert.Equal("ann", lRows[lCasual + 2].Last());
+            var lCasualHeader = lRows[lCasual + 1];
+            var lAnn = lRows.Skip(lCasual).First(r => r.LastOrDefault() == "ann");
+            Assert.Equal("R 40.00", lAnn[lCasualHeader.IndexOf("Nett Revenue")]);
+            Assert.Equal("R 0.00", lAnn[lCasualHeader.IndexOf("Accom")]);
+            Assert.Equal("R 200.00", lRows.Skip(lCasual).First(r => r.LastOrDefault() == "bob")[lCasualHeader.IndexOf("Accom")]);
+            Assert.Equal("R 200.00", lRows.Skip(lCasual + 2).First(r => r.Contains("Total"))[lCasualHeader.IndexOf("Accom")]);
         }
 
         [Theory]
-        [InlineData(false, "Conference Room Charges", "R 5,000.00", "Nett Revenue", "R 12,000.00")]
-        [InlineData(true, "Conference", "R 5,000.00", "Revenue Incl. Tax", "R 12,000.00")]
+        [InlineData(false, "Conference Room Charges", "R 5,000.00", "Nett Revenue", "R 12,300.00")]
+        [InlineData(true, "Conference", "R 5,000.00", "Revenue Incl. Tax", "R 12,300.00")]
         public async Task ConferenceRevenueInBothLayouts(bool pAlternate, string pHeading, string pValue, string pTotalHeading, string pTotal)
         {
             Reset();
             Seed.Lookups();
             Seed.Conferences();
+            // A packaged dinner without tax: a package extra, not also a non-taxable charge.
+            Insert("SdTransactions", new { TransactionID = 2010, ReservationID = 2000, VenueID = VenueID, ProductID = 200, Package_RateNameID = 2, Amount = 300m, Tax1 = 0m, Quantity = 1, DateCreated = Seed.Arrival, DateEffective = Seed.Arrival });
 
             var lReport = await new TotalRevCMS().TotalRevCMSReport(Seed.Arrival, Seed.Arrival.AddDays(1), pAlternate, ReservationByTests.AllStatuses(true));
 
@@ -69,6 +77,8 @@ namespace TorteBex.Tests
                 // The conference without invoices shows n/a; the invoiced one its invoice.
                 Assert.Equal("n/a", lExpo[0]);
                 Assert.Equal("501", lRows.First(r => r.Contains("2002"))[0]);
+                Assert.Equal("R 300.00", lExpo[lHeader.IndexOf("Package Extras (Excl. Levies)")]);
+                Assert.Equal("R 0.00", lExpo[lHeader.IndexOf("Non-Taxable Charges")]);
             }
         }
 

@@ -1296,13 +1296,13 @@ namespace TorteBex.Conference
             }
             else
             {
-                // Non-taxable charges are Tax1 = 0 lines that are neither accommodation nor
-                // conference, whether packaged or not.
+                // Non-taxable charges are non-package Tax1 = 0 lines that are neither
+                // accommodation nor conference; packaged ones count as package extras.
                 sql +=
                 " (SELECT SUM(SdTransactions.Amount)" +
                 " FROM SdTransactions AS SdTransactions WITH (NOLOCK)" +
                 " INNER JOIN GarletorProducts WITH (NOLOCK) ON SdTransactions.ProductID=GarletorProducts.ProductID INNER JOIN GarletorProductTypes WITH (NOLOCK) ON GarletorProducts.ProductTypeID=GarletorProductTypes.ProductTypeID" +
-                " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.ProductID IS NOT NULL AND (SdTransactions.Tax1=0)" +
+                " AND SdTransactions.Package_RateNameID IS NULL AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.ProductID IS NOT NULL AND (SdTransactions.Tax1=0)" +
                 getTranSQL(pDataType) +
                 " AND SdTransactions.VenueID = " + BelraBex.GarletorCache.ActiveVenue.VenueID + " AND SdTransactions.DateEffective >= @DateArrival AND SdTransactions.DateEffective <= @DateDepart AND (GarletorProductTypes.ProductTypeType<>" +
                 (int)Infrastructure.Common.Models.GarletorReportModels.ProductTypeType.Accom +

@@ -127,28 +127,27 @@ namespace TorteBex.Revenue
                         " AND SdlProductTypes.ProductTypeType<>" + (int)Infrastructure.Common.Enums.SdlEnums.sdlCategoryType.cTypeConference + ")),";
                 }
                 // The charge subqueries use dSQL to tie each sum back to the outer row's
-                // reservation or account. All of them are limited to the same venue and the same
-                // inclusive date range.
+                // reservation or account, and for cash sales to the outer row's user. All of them
+                // are limited to the same venue and the same inclusive date range.
                 ss = ss + " (SELECT SUM(SdTransactions.Amount) " +
                     " FROM SdTransactions AS SdTransactions WITH (NOLOCK)" +
                     " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID" +
                     " INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID" +
                     " AND SdTransactions.Cancel_TransactionID IS NULL" +
-                    " AND SdTransactions.ProductID IS NOT NULL" + dSQL + " AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID + " AND SdTransactions.DateEffective >= @DateArrival AND SdTransactions.DateEffective <= @DateDepart AND SdlProductTypes.ProductTypeType=" + (int)Infrastructure.Common.Enums.SdlEnums.sdlCategoryType.cTypeAccom + ") AS 'Accom',";
+                    " AND SdTransactions.ProductID IS NOT NULL" + dSQL + (pDataType == dataType.CasualSale ? " AND SdTransactions.UserID = SdTransactions_1.UserID" : "") + " AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID + " AND SdTransactions.DateEffective >= @DateArrival AND SdTransactions.DateEffective <= @DateDepart AND SdlProductTypes.ProductTypeType=" + (int)Infrastructure.Common.Enums.SdlEnums.sdlCategoryType.cTypeAccom + ") AS 'Accom',";
                 ss = ss + " (SELECT SUM(SdTransactions.Amount) " +
                     " FROM SdTransactions AS SdTransactions WITH (NOLOCK)" +
                     " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID" +
                     " INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID" +
                     " AND SdTransactions.Cancel_TransactionID IS NULL" +
-                    " AND SdTransactions.ProductID IS NOT NULL" + dSQL + " AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID + " AND SdTransactions.DateEffective >= @DateArrival AND SdTransactions.DateEffective <= @DateDepart AND SdlProductTypes.ProductTypeType=" + (int)Infrastructure.Common.Enums.SdlEnums.sdlCategoryType.cTypeConference + ") AS 'Conf'";
+                    " AND SdTransactions.ProductID IS NOT NULL" + dSQL + (pDataType == dataType.CasualSale ? " AND SdTransactions.UserID = SdTransactions_1.UserID" : "") + " AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID + " AND SdTransactions.DateEffective >= @DateArrival AND SdTransactions.DateEffective <= @DateDepart AND SdlProductTypes.ProductTypeType=" + (int)Infrastructure.Common.Enums.SdlEnums.sdlCategoryType.cTypeConference + ") AS 'Conf'";
                 // Other charges exclude package lines, so a package extra is counted only in the
                 // package-extras column and not here as well.
                 ss = ss + " ,(SELECT SUM(SdTransactions.Amount) " +
                     " FROM SdTransactions AS SdTransactions WITH (NOLOCK)" +
                     " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID" +
                     " INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
-                // For cash sales, only this subquery and the money subqueries below are limited to
-                // the outer row's user.
+                // For cash sales, this subquery also joins the outer row's user in SdUsers.
                 if (pDataType == dataType.CasualSale)
                     ss += " INNER JOIN SdUsers WITH (NOLOCK) ON SdTransactions.UserID = SdUsers.UserID AND SdTransactions.UserID = SdTransactions_1.UserID";
                 ss = ss + " AND SdTransactions.Cancel_TransactionID IS NULL" +
