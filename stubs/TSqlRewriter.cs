@@ -1,5 +1,5 @@
 // Stand-in for SQL Server (stub): rewrites the T-SQL that the reports send into PostgreSQL 15.
-// It covers the constructs the reports use (see shared SQL.md §2), not T-SQL at large.
+// It covers the constructs the reports use, not T-SQL at large.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -266,7 +266,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 if (errMsg != "") { throw new Exception(errMsg); }
                 // This list holds the debtors already written in summary mode. It makes sure each
                 // debtor gets only one combined retained-credit row.
-                List<string> atSeasonalList = new List<string>();
+                List<string> writtenDebtors = new List<string>();
                 foreach (JObject itm in objList)
                 {
                     if (!mayShow(itm))
@@ -274,7 +274,7 @@ namespace TorteBex.Accounting_Close_and_Post
                         continue;
                     }
                     resID = Convert.ToInt32(itm["ResID"]);
-                    if (vIsSummary && atSeasonalList.Contains(getDebtor(itm["Debtor"].ToString())))
+                    if (vIsSummary && writtenDebtors.Contains(getDebtor(itm["Debtor"].ToString())))
                     {
                         continue;
                     }
@@ -285,7 +285,7 @@ namespace TorteBex.Accounting_Close_and_Post
                         decimal vTax, vExcl, vTotal;
                         vTax = vExcl = vTotal = 0;
                         string debtor = getDebtor(itm["Debtor"].ToString());
-                        atSeasonalList.Add(debtor);
+                        writtenDebtors.Add(debtor);
                         // The inner scan sums every retained credit with the same debtor name
                         // across the whole list, not only the following rows. For example, two
                         // credits of 115.00 (tax 15.00) give tax 30.00, excl 200.00 and total
@@ -416,7 +416,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 excelView.setCellValue(mRow, mCol++, "Amount (Excl.)");
                 excelView.setCellValue(mRow, mCol, "Amount (Incl.)");
 
-                int atrReservationID = -1;
+                int expenseTypeID = -1;
                 int paymentTypeID = -1;
 
                 decimal vTempVTotal = 0;
@@ -471,7 +471,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 mRow++;
 
                 //Gratuity Payments
-                atrReservationID = -1;
+                expenseTypeID = -1;
                 vTempVTotal = 0;
                 bool vIsPrinted = false;
                 foreach (JObject item in objList)
@@ -480,15 +480,15 @@ namespace TorteBex.Accounting_Close_and_Post
                     {
                         continue;
                     }
-                    atrReservationID = Convert.ToInt32(item["ExpenseTypeID"]);
+                    expenseTypeID = Convert.ToInt32(item["ExpenseTypeID"]);
                     // Rows with no payment type (<= 0) are expense entries. They are classified by
                     // ExpenseTypeID rather than by payment type.
                     if (Convert.ToInt32(item["PaymentTypeID"]) <= 0)
                     {
                         // Group funds, staff funds and gratuity expenses are all reported together
                         // under Gratuity Paid.
-                        if (atrReservationID == (int)GarletorExpenseType.ExpenseType.Group_Funds || atrReservationID == (int)GarletorExpenseType.ExpenseType.Staff_Funds
-                            || atrReservationID == (int)GarletorExpenseType.ExpenseType.Gratuity)
+                        if (expenseTypeID == (int)GarletorExpenseType.ExpenseType.Group_Funds || expenseTypeID == (int)GarletorExpenseType.ExpenseType.Staff_Funds
+                            || expenseTypeID == (int)GarletorExpenseType.ExpenseType.Gratuity)
                         {
                             // The Gratuity Paid heading and its column headers are written only
                             // when the first matching row appears. The Total row below is written
@@ -550,7 +550,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 mRow++;
 
                 //Commission Payments
-                atrReservationID = -1;
+                expenseTypeID = -1;
                 vTempVTotal = 0;
                 mCol = 1;
                 excelView.setRowFontBold(mRow);
@@ -577,12 +577,12 @@ namespace TorteBex.Accounting_Close_and_Post
                     {
                         continue;
                     }
-                    atrReservationID = Convert.ToInt32(item["ExpenseTypeID"]);
+                    expenseTypeID = Convert.ToInt32(item["ExpenseTypeID"]);
                     if (Convert.ToInt32(item["PaymentTypeID"]) <= 0)
                     {
                         // Commission rows use the same sign flip and layout as the gratuity rows.
                         // Unlike gratuity, the heading is always printed.
-                        if (atrReservationID == (int)GarletorExpenseType.ExpenseType.Comission)
+                        if (expenseTypeID == (int)GarletorExpenseType.ExpenseType.Comission)
                         {
                             mRow++;
                             mCol = 1;

@@ -190,7 +190,7 @@ namespace TorteBex.POS_And_Stock
 
                     // Totals are written from column 4 (User) so "Totals :" sits in the User
                     // column and the figures line up under Covers through Av. Income / Head.
-                    int lSumRowStar = 4;
+                    int lSumCol = 4;
 
                     // Checks whether the next row exists; if it does, a subtotal is only written
                     // when its created date, compared as dd/MM/yyyy, differs from this row's.
@@ -202,13 +202,13 @@ namespace TorteBex.POS_And_Stock
                             // increment plus the one at the loop end leaves a blank line before
                             // the next date.
                             mRow++;
-                            mExcelView.setCellValue(mRow, lSumRowStar++, "Totals :");
-                            mExcelView.setCellValue(mRow, lSumRowStar++, coversSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, inclSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, exclSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, expenseSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, paymentSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, avePerHeadSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, "Totals :");
+                            mExcelView.setCellValue(mRow, lSumCol++, coversSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, inclSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, exclSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, expenseSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, paymentSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, avePerHeadSubTotal.ToString());
 
                             mExcelView.setRowFontBold(mRow);
                             mRow++;
@@ -230,13 +230,13 @@ namespace TorteBex.POS_And_Stock
                     {
                         // Last row of the result: the final day's subtotal is always written here.
                         mRow++;
-                        mExcelView.setCellValue(mRow, lSumRowStar++, "Totals :");
-                        mExcelView.setCellValue(mRow, lSumRowStar++, coversSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, lSumRowStar++, inclSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, lSumRowStar++, exclSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, lSumRowStar++, expenseSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, lSumRowStar++, paymentSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, lSumRowStar++, avePerHeadSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, "Totals :");
+                        mExcelView.setCellValue(mRow, lSumCol++, coversSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, inclSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, exclSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, expenseSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, paymentSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, lSumCol++, avePerHeadSubTotal.ToString());
 
                         mExcelView.setRowFontBold(mRow);
                         mRow++;
@@ -255,18 +255,18 @@ namespace TorteBex.POS_And_Stock
                         // grand total row is left out.
                         if (lTotalsCount > 1) // check if more than one subtotal has been printed
                         {
-                            lSumRowStar = 4; // reset
+                            lSumCol = 4; // reset
                             // Two row steps leave a blank row between the last subtotal and the
                             // grand total.
                             mRow++;
                             mRow++;
-                            mExcelView.setCellValue(mRow, lSumRowStar++, "Totals :");
-                            mExcelView.setCellValue(mRow, lSumRowStar++, coversTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, inclTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, exclTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, expenseTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, paymentTotal.ToString());
-                            mExcelView.setCellValue(mRow, lSumRowStar++, avePerHeadTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, "Totals :");
+                            mExcelView.setCellValue(mRow, lSumCol++, coversTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, inclTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, exclTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, expenseTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, paymentTotal.ToString());
+                            mExcelView.setCellValue(mRow, lSumCol++, avePerHeadTotal.ToString());
 
                             mExcelView.setRowFontBold(mRow);
                         }

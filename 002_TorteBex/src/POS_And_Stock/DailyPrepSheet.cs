@@ -217,7 +217,7 @@ namespace TorteBex.POS_And_Stock
         /// the recipe quantity sold, recursing into ingredients that are recipes, then groups the
         /// rows written, including nested ones, into one outline group.
         /// </summary>
-        private async Task addRecipeRows(DateTime pStartDate, int pMainProductID, decimal pQtySold, decimal pUnprocessedSty, int pSAID)
+        private async Task addRecipeRows(DateTime pStartDate, int pMainProductID, decimal pQtySold, decimal pUnprocessedQty, int pSAID)
         {
             // FOR RECIPE ITEMS
             List<int> lRecipeProductIDs;
@@ -262,7 +262,7 @@ namespace TorteBex.POS_And_Stock
 
                     // Example: 0.25 per recipe times 12 recipes sold gives 3.
                     decimal quantity = lRecProdQty * pQtySold;
-                    decimal unprocessedSty = lRecProdQty * pUnprocessedSty;
+                    decimal unprocessedQty = lRecProdQty * pUnprocessedQty;
 
                     if (recProd.IsSmallProduct && recProd.MasterProductID > 0)
                     {
@@ -273,12 +273,12 @@ namespace TorteBex.POS_And_Stock
                         }
                     }
 
-                    insertValues(ref mRow, null, recProd, quantity, unprocessedSty, recID, pSAID);
+                    insertValues(ref mRow, null, recProd, quantity, unprocessedQty, recID, pSAID);
 
                     if (recProd.IsRecipe)
                     {
                         // continue recursing
-                        await addRecipeRows(pStartDate, recProd.ProductID, quantity, unprocessedSty, pSAID);
+                        await addRecipeRows(pStartDate, recProd.ProductID, quantity, unprocessedQty, pSAID);
                     }
                 }
             }
@@ -295,7 +295,7 @@ namespace TorteBex.POS_And_Stock
         /// Writes one product row at pRow and advances it. pD is null for ingredient rows: those
         /// get an indented name and no amount.
         /// </summary>
-        private void insertValues(ref int pRow, DataRow pD, SdhProductModel pProduct, decimal pQtySold, decimal pUnprocessedSty, int pID, int SAID)
+        private void insertValues(ref int pRow, DataRow pD, SdhProductModel pProduct, decimal pQtySold, decimal pUnprocessedQty, int pID, int SAID)
         {
             // CHECK THE BALANCE ON HAND
             decimal lRemainBalance = SdhProduct.GetCurrentBalanceInStorageArea(pID, SAID).Result;

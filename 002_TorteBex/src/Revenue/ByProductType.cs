@@ -142,8 +142,8 @@ namespace TorteBex.Revenue
       DateTime rThisDayStartLY = mStartDate.Date.AddYears(-1);
       DateTime rThisDayEndLY = mStartDate.AddYears(-1).Date.AddDays(1).AddSeconds(-1);
 
-      DateTime rWordToDateStart = new DateTime(this.mStartDate.Year, this.mStartDate.Month, 1);
-      DateTime rWordToDayEnd = mStartDate.Date.AddDays(1).AddSeconds(-1);
+      DateTime rMonthToDateStart = new DateTime(this.mStartDate.Year, this.mStartDate.Month, 1);
+      DateTime rMonthToDayEnd = mStartDate.Date.AddDays(1).AddSeconds(-1);
 
       // The year-to-date period starts on the day after the previous year end. In the March 2024
       // example, that is 1 July 2023.
@@ -180,7 +180,7 @@ namespace TorteBex.Revenue
             // values never carry over from the previous item.
             getTaxAmount(rThisDayStart, rThisDayEnd, r => r.SalesProductTypeID == rSalesProdTypeId, out rCurrent.Quantity, out rCurrent.ExclTax, out rCurrent.Tax, out rCurrent.InclTax);
             getTaxAmount(rThisDayStartLY, rThisDayEndLY, r => r.SalesProductTypeID == rSalesProdTypeId, out rCurrentLY.Quantity, out rCurrentLY.ExclTax, out rCurrentLY.Tax, out rCurrentLY.InclTax);
-            getTaxAmount(rWordToDateStart, rWordToDayEnd, r => r.SalesProductTypeID == rSalesProdTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
+            getTaxAmount(rMonthToDateStart, rMonthToDayEnd, r => r.SalesProductTypeID == rSalesProdTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
             getTaxAmount(rYearToDateStart, rYearToDateEnd, r => r.SalesProductTypeID == rSalesProdTypeId, out rYearToDay.Quantity, out rYearToDay.ExclTax, out rYearToDay.Tax, out rYearToDay.InclTax);
             getTaxAmount(rYearToDateStartLY, rYearToDateEndLY, r => r.SalesProductTypeID == rSalesProdTypeId, out rLYToDay.Quantity, out rLYToDay.ExclTax, out rLYToDay.Tax, out rLYToDay.InclTax);
 
@@ -204,7 +204,7 @@ namespace TorteBex.Revenue
             int rLevyId = lLevy.mLevyID;
             getTaxAmount(rThisDayStart, rThisDayEnd, r => r.LevyID == rLevyId, out rCurrent.Quantity, out rCurrent.ExclTax, out rCurrent.Tax, out rCurrent.InclTax);
             getTaxAmount(rThisDayStartLY, rThisDayEndLY, r => r.LevyID == rLevyId, out rCurrentLY.Quantity, out rCurrentLY.ExclTax, out rCurrentLY.Tax, out rCurrentLY.InclTax);
-            getTaxAmount(rWordToDateStart, rWordToDayEnd, r => r.LevyID == rLevyId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
+            getTaxAmount(rMonthToDateStart, rMonthToDayEnd, r => r.LevyID == rLevyId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
             getTaxAmount(rYearToDateStart, rYearToDateEnd, r => r.LevyID == rLevyId, out rYearToDay.Quantity, out rYearToDay.ExclTax, out rYearToDay.Tax, out rYearToDay.InclTax);
             getTaxAmount(rYearToDateStartLY, rYearToDateEndLY, r => r.LevyID == rLevyId, out rLYToDay.Quantity, out rLYToDay.ExclTax, out rLYToDay.Tax, out rLYToDay.InclTax);
 
@@ -228,7 +228,7 @@ namespace TorteBex.Revenue
           // the BankDate wrapper.
           getBankDateTaxAmount(rThisDayStart, rThisDayEnd, r => r.PaymentTypeID == rPayTypeId, out rCurrent.Quantity, out rCurrent.ExclTax, out rCurrent.Tax, out rCurrent.InclTax);
           getBankDateTaxAmount(rThisDayStartLY, rThisDayEndLY, r => r.PaymentTypeID == rPayTypeId, out rCurrentLY.Quantity, out rCurrentLY.ExclTax, out rCurrentLY.Tax, out rCurrentLY.InclTax);
-          getBankDateTaxAmount(rWordToDateStart, rWordToDayEnd, r => r.PaymentTypeID == rPayTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
+          getBankDateTaxAmount(rMonthToDateStart, rMonthToDayEnd, r => r.PaymentTypeID == rPayTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
           getBankDateTaxAmount(rYearToDateStart, rYearToDateEnd, r => r.PaymentTypeID == rPayTypeId, out rYearToDay.Quantity, out rYearToDay.ExclTax, out rYearToDay.Tax, out rYearToDay.InclTax);
           getBankDateTaxAmount(rYearToDateStartLY, rYearToDateEndLY, r => r.PaymentTypeID == rPayTypeId, out rLYToDay.Quantity, out rLYToDay.ExclTax, out rLYToDay.Tax, out rLYToDay.InclTax);
 
@@ -251,7 +251,7 @@ namespace TorteBex.Revenue
             int rExpTypeId = lExpenseType.ExpenseTypeID;
             getTaxAmount(rThisDayStart, rThisDayEnd, r => r.ExpenseTypeID == rExpTypeId, out rCurrent.Quantity, out rCurrent.ExclTax, out rCurrent.Tax, out rCurrent.InclTax);
             getTaxAmount(rThisDayStartLY, rThisDayEndLY, r => r.ExpenseTypeID == rExpTypeId, out rCurrentLY.Quantity, out rCurrentLY.ExclTax, out rCurrentLY.Tax, out rCurrentLY.InclTax);
-            getTaxAmount(rWordToDateStart, rWordToDayEnd, r => r.ExpenseTypeID == rExpTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
+            getTaxAmount(rMonthToDateStart, rMonthToDayEnd, r => r.ExpenseTypeID == rExpTypeId, out rMonthToDay.Quantity, out rMonthToDay.ExclTax, out rMonthToDay.Tax, out rMonthToDay.InclTax);
             getTaxAmount(rYearToDateStart, rYearToDateEnd, r => r.ExpenseTypeID == rExpTypeId, out rYearToDay.Quantity, out rYearToDay.ExclTax, out rYearToDay.Tax, out rYearToDay.InclTax);
             getTaxAmount(rYearToDateStartLY, rYearToDateEndLY, r => r.ExpenseTypeID == rExpTypeId, out rLYToDay.Quantity, out rLYToDay.ExclTax, out rLYToDay.Tax, out rLYToDay.InclTax);
 
