@@ -15,7 +15,7 @@ using TorteBex.POS_And_Stock;
 string lServer = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("TORTEBEX_PG");
 DateTime lStart = args.Length > 1 ? DateTime.ParseExact(args[1], "yyyy-MM-dd", CultureInfo.InvariantCulture) : new DateTime(2026, 3, 5);
 DateTime lEnd = args.Length > 2 ? DateTime.ParseExact(args[2], "yyyy-MM-dd", CultureInfo.InvariantCulture) : lStart.AddDays(1);
-string lSchema = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "001_BelraBex", "database", "schema.sql");
+string lSchema = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "BelraBex", "database", "schema.sql");
 
 // The reports write dates as dd/MM/yyyy text, so they run under a dd/MM culture (see README).
 CultureInfo.CurrentCulture = new CultureInfo("en-GB");

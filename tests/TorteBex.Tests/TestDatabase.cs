@@ -30,7 +30,7 @@ namespace TorteBex.Tests
             get
             {
                 DirectoryInfo lDir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (!Directory.Exists(Path.Combine(lDir.FullName, "001_BelraBex")))
+                while (!Directory.Exists(Path.Combine(lDir.FullName, "BelraBex")))
                 {
                     lDir = lDir.Parent;
                 }
@@ -102,7 +102,7 @@ namespace TorteBex.Tests
                 lServer = lProcess.StandardOutput.ReadToEnd().Trim();
                 lProcess.WaitForExit();
             }
-            return TSqlDatabase.Create(lServer, "tortebex_tests", Path.Combine(RepoRoot, "001_BelraBex", "database", "schema.sql"));
+            return TSqlDatabase.Create(lServer, "tortebex_tests", Path.Combine(RepoRoot, "BelraBex", "database", "schema.sql"));
         }
     }
 }
